@@ -7,6 +7,7 @@ using PelneZa;
 
 namespace TelriZo
 {
+    using BCrypt.Net;
     /// <summary>
     /// Must stay serializable because DeepClone runs it through BinaryFormatter; every field type
     /// reachable from here must be serializable too, or cloning throws.

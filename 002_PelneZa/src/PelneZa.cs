@@ -45,6 +45,21 @@ namespace PelneZa {
             MorePayload = 2
         };
 
+        // Each reply carries the code of the command it answers.
+        public const ushort PP_CMD_GET_DEVICE_NAME = BTPCommand.BTP_FEATURE_GET_DEV_NAME;
+        public const ushort PP_CMD_SET_DEVICE_NAME = BTPCommand.BTP_FEATURE_SET_DEV_NAME;
+        public const ushort PP_CMD_GET_DEVICE_COLOR = BTPCommand.BTP_FEATURE_GET_DEV_COLOR;
+        public const ushort PP_CMD_GET_SERIAL_NO = BTPCommand.BTP_FEATURE_GET_SERIAL_NUM;
+        public const ushort PP_CMD_GET_FIRMWARE_ID = BTPCommand.BTP_FEATURE_GET_FW_ID;
+        public const ushort PP_CMD_GET_SW_VERSION = BTPCommand.BTP_FEATURE_VERSION;
+        public const ushort PP_CMD_GET_APPLICATION_FW_VER = BTPCommand.BTP_FEATURE_GET_FW_VERSION;
+        public const ushort PP_CMD_GET_MAC_ADDRESS = BTPCommand.BTP_FEATURE_GET_BT_MAC;
+        public const ushort PP_CMD_GET_MSPUPGARDSTATE = BTPCommand.BTP_FEATURE_MSP_UPGRADABLE;
+        public const ushort PP_CMD_PUT_MSPINDFU = BTPCommand.BTP_FEATURE_SET_FW_UPGRADE;
+        public const ushort PP_CMD_GRACEFUL_DFU_READY = BTPCommand.BTP_FEATURE_SET_PREP_DFU_START;
+        public const ushort PP_CMD_GRACEFUL_DFU_STATE = BTPCommand.BTP_FEATURE_GET_PREP_DFU_STATE;
+        public const ushort PP_CMD_DISC_USB_BT_CONN = BTPCommand.BTP_FEATURE_START_END_SESSION;
+
         private const string btpLibFileName = "libBtp.dll";
         private const string dllFileName = "beats.dll";
         private const byte interfaceIndex = 1;
