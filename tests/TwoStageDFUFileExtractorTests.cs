@@ -38,8 +38,8 @@ namespace TelriZo.Tests
         public void SplitsLoaderAndAppIntoTheirSlotsInEitherOrder(bool appFirst)
         {
             byte[] loader = { 1, 2, 3 }, app = { 9, 8, 7, 6 };
-            var l = (TypeID.MAGNOLIA_LOADER | 0x10000u, loader, true);
-            var a = ((uint)TypeID.MAGNOLIA_FIRMWARE, app, false);
+            var l = (TwoStageDFUWrapper.TypeID.MAGNOLIA_LOADER | 0x10000u, loader, true);
+            var a = ((uint)TwoStageDFUWrapper.TypeID.MAGNOLIA_FIRMWARE, app, false);
             string pkg = appFirst ? Package(0x2000, 2, a, l) : Package(0x2000, 2, l, a);
             var outs = Outputs();
             Assert.True(new TwoStageDFUFileExtractor().CreateTwoStageDFUFilesFromPackage(pkg, outs));
@@ -51,11 +51,11 @@ namespace TelriZo.Tests
         public void RefusesWrongExtensionCountAndUnknownType()
         {
             var x = new TwoStageDFUFileExtractor();
-            string one = Package(0x2100, 1, (TypeID.RAVE_LOADER, new byte[] { 1 }, false));
+            string one = Package(0x2100, 1, (TwoStageDFUWrapper.TypeID.RAVE_LOADER, new byte[] { 1 }, false));
             Assert.False(x.CreateTwoStageDFUFilesFromPackage(one, Outputs()));
-            string unknown = Package(0x2100, 2, (TypeID.RAVE_LOADER, new byte[] { 1 }, false), (55u, new byte[] { 2 }, false));
+            string unknown = Package(0x2100, 2, (TwoStageDFUWrapper.TypeID.RAVE_LOADER, new byte[] { 1 }, false), (55u, new byte[] { 2 }, false));
             Assert.False(x.CreateTwoStageDFUFilesFromPackage(unknown, Outputs()));
-            Assert.Equal(TwoStageDFUFileExtractor.INVALID_INDEX, x.GetIndex(TypeID.MAGNOLIA_FIRMWARE, 0x2100));
+            Assert.Equal(TwoStageDFUFileExtractor.INVALID_INDEX, x.GetIndex(TwoStageDFUWrapper.TypeID.MAGNOLIA_FIRMWARE, 0x2100));
         }
     }
 }

@@ -689,7 +689,7 @@ namespace TelriZo
         {
             switch (dfuEvent)
             {
-                case PelneZa.DFUEvent.DfuIsFinalizingError:
+                case PelneZa.DFUEvent.ErrorFinalizing:
                     //DFU failed
                     Logger.LogError("DFU Error Finalizing. Reporting DFU as successful to user but as DFUFinalizingFailed to backend");
                     // The display shows 100 while the service receives DFUFinalizingFailed.
@@ -697,14 +697,14 @@ namespace TelriZo
                     dfuWaiter.Set();
                     StopDfuAndReport(UpdateFailure.FailureReason.DFUFinalizingFailed);
                     break;
-                case PelneZa.DFUEvent.DFUIsDownloadingError:
+                case PelneZa.DFUEvent.ErrorDownloading:
                     //DFU failed
                     Logger.LogError("DFU Error Downloading");
                     SetPercentageProgress(DFU_FAILURE_PERCENTAGE);
                     dfuWaiter.Set();
                     StopDfuAndReport(UpdateFailure.FailureReason.DFUDownloadingFailed);
                     break;
-                case PelneZa.DFUEvent.DFUIsPreparingError:
+                case PelneZa.DFUEvent.ErrorPreparing:
                     //DFU failed
                     Logger.LogError("DFU Error Preparing");
                     SetPercentageProgress(DFU_FAILURE_PERCENTAGE);
@@ -712,13 +712,11 @@ namespace TelriZo
                     StopDfuAndReport(UpdateFailure.FailureReason.DFUPreparingFailed);
                     break;
 
-                case PelneZa.DFUEvent.DfuEventNull:
-                    break;
-                case PelneZa.DFUEvent.DfuIsPreparing:
+                case PelneZa.DFUEvent.Preparing:
                     Logger.LogDebug("DfuEvent is preparing");
                     SetPercentageProgress(0);
                     break;
-                case PelneZa.DFUEvent.DfuIsDownloading:
+                case PelneZa.DFUEvent.Downloading:
 
                     if (((int)percentageProgress - percentageComplete) != 0)
                     {
@@ -726,11 +724,11 @@ namespace TelriZo
                     }
                     SetPercentageProgress((int)percentageComplete);
                     break;
-                case PelneZa.DFUEvent.DfuIsFinalizing:
+                case PelneZa.DFUEvent.Finalizing:
                     Logger.LogDebug("DfuEvent is finalizing");
                     SetPercentageProgress(100);
                     break;
-                case PelneZa.DFUEvent.DfuIsCompleted:
+                case PelneZa.DFUEvent.Completed:
                     Logger.LogDebug("DfuEvent is completed");
                     {
                         // After stage one the device goes on to stage two, so the come-back timer

@@ -3,7 +3,6 @@ using System.Management;
 using System.Runtime.InteropServices;
 using PelneZa;
 using PelneZa.Commands;
-using BCDHIDLib;
 using System.Windows.Forms;
 using System.Timers;
 using System.Threading;

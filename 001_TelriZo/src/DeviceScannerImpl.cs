@@ -3,6 +3,10 @@ using System.Windows.Forms;
 
 namespace TelriZo
 {
+    public interface DeviceScanner
+    {
+    }
+
     /// <summary>
     /// Thin facade over DeviceManager that picks BTP or BCD by product ID.
     /// </summary>

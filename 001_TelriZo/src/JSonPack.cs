@@ -37,6 +37,20 @@ namespace TelriZo
 
     }
 
+    public class PrivateDevice
+    {
+        public string batteryLevel;
+        public string colorId;
+        public string currentFirmwareId;
+        public string deviceName;
+        public string deviceSerial;
+        public string firmwareVersion;
+        public bool isCharging;
+        public string productId;
+        public string vendorId;
+        public bool isUpdating;
+    }
+
     public class PackDevice
     {
         public Device device;

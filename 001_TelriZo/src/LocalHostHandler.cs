@@ -35,7 +35,7 @@ namespace TelriZo
             this.dfuManager = dfuMng;
             this.watch = wtc;
             this.appVersion = AppInfo.Version;
-            this.serverValue = BeatsUpConfig.BeatsUpEnv.ServerType;
+            this.serverValue = ZentatroUpConfig.ZentatroUpEnv.ServerType;
         }
         public void MakeUpdateUnavailable(bool update)
         {
@@ -380,8 +380,8 @@ namespace TelriZo
                                 {
 
                                     Logger.LogInfo("Downloading the firmware link Again");
-                                    BeatsHttpPostImpl httpPostServices = new BeatsHttpPostImpl();
-                                    BeatsDeviceFirmwareCheck firmwareCheck = new BeatsDeviceFirmwareCheck(httpPostServices, device.device);
+                                    ZentatroHttpPostImpl httpPostServices = new ZentatroHttpPostImpl();
+                                    ZentatroDeviceFirmwareCheck firmwareCheck = new ZentatroDeviceFirmwareCheck(httpPostServices, device.device);
                                     Firmware firmware = null;
                                     if (firmwareCheck.FirmwareAvailable())
                                     {

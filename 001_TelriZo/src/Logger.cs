@@ -243,6 +243,18 @@ namespace TelriZo
 
         private void Log(string message, LoggingLevel level)
         {
+            string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [" + level + "] " + message;
+            if (ToConsole)
+            {
+                Console.WriteLine(line);
+            }
+            if (ToFile)
+            {
+                lock (fileLock)
+                {
+                    File.AppendAllText(LogFile, line + Environment.NewLine);
+                }
+            }
         }
         
         public void AppVersionStamp()

@@ -12,7 +12,6 @@ using TelriZo.Properties;
 using HybridDSP.Net.HTTP;
 using Microsoft.Win32;
 using WindowsInterOp;
-using TelriZo.BTP;
 using AppLimit.NetSparkle;
 using ZentatroSetupComplete;
 using Timer = System.Timers.Timer;
@@ -79,6 +78,7 @@ namespace TelriZo
         private Dispatcher dispatcher;
         private bool appUpdate = false; 
         private bool quit = false;
+        private KeyboardHook hook;
 
         private NotifyIcon notifyServer;
         private System.Windows.Forms.Timer updateTimer;
@@ -151,6 +151,13 @@ namespace TelriZo
             // culture.
             Thread.CurrentThread.CurrentUICulture = new CultureInfo(cultureString);
             InitializeComponent();
+            // Ctrl+Alt+Shift+D opens the developer window.
+            hook = new KeyboardHook();
+            hook.KeyPressed += hook_KeyPressed;
+            hook.RegisterHotKey(HotKeyModifiers.Control | HotKeyModifiers.Alt | HotKeyModifiers.Shift, Keys.D);
+            // The tray icon is changed from device, timer and server threads; under Mono those
+            // changes must run on this thread, through this form's handle.
+            CreateHandle();
 
             // Only the stored string changes. This thread keeps the es-419 UI culture, while every
             // later CultureInfo built from cultureString in handlers uses es-MX.
@@ -166,6 +173,7 @@ namespace TelriZo
             sparkleUpdate.OnApplicationUpdateFound += sparkleUpdate_OnApplicationUpdateFound;
 
             animatedIconTimer = new Timer();
+            animatedIconTimer.SynchronizingObject = this;
             animatedIconTimer.Elapsed += animatedIconTimer_Elapsed;
 
             // Captured on the constructor's thread so factory_OnDownloadApp, which can fire from
@@ -188,6 +196,7 @@ namespace TelriZo
             notifyServer.Icon = inactiveIcon; 
             notifyServer.Visible = true;
             iconDisplayTimer = new Timer();
+            iconDisplayTimer.SynchronizingObject = this;
             // One-shot 60-second window during which HideIcon will not hide the icon.
             // factory_OnReceivedHTTPRequest re-arms it only after it has stopped, so requests
             // during the minute do not extend it.
@@ -572,6 +581,11 @@ namespace TelriZo
         // Showing the list of detected devices
         private void deviceAvailabilityManager_DevicesDetected(List<Device> devices)
         {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action<List<Device>>(deviceAvailabilityManager_DevicesDetected), devices);
+                return;
+            }
             // Adjust for localization
             Thread.CurrentThread.CurrentUICulture = new CultureInfo(cultureString);
 
@@ -847,6 +861,11 @@ namespace TelriZo
 
         public void DeviceNotDetectedCallback()
         {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action(DeviceNotDetectedCallback));
+                return;
+            }
             if (deviceState == DeviceState.DeviceFlashing)
                 return;
            
@@ -874,6 +893,11 @@ namespace TelriZo
 
         private void setNotificationMessage(int time, string notificationMessage, string title)
         {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action<int, string, string>(setNotificationMessage), time, notificationMessage, title);
+                return;
+            }
             if (notificationMessage == null) return;
 
             notifyServer.BalloonTipTitle = title;

@@ -321,7 +321,7 @@ namespace PelneZa {
         public static extern int bc_device_get_desc(IntPtr device_handle, IntPtr device_desc);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        public delegate void pClientAction(ushort btp_command, byte isAck, byte errorCode, IntPtr input_data, uint input_len, byte[] ouput_data, uint ouput_len, IntPtr thread_safety);
+        public delegate void pClientAction(ushort btp_command, byte isAck, byte errorCode, IntPtr input_data, uint input_len, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 6)] byte[] ouput_data, uint ouput_len, IntPtr thread_safety);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         public delegate void pReadyToSend(IntPtr btp_chunk_array, int chunk_size, int last_chunk_size, ulong number_of_chunks, byte btp_session_id);

@@ -1,0 +1,7 @@
+namespace TelriZo.Properties
+{
+    internal class URLResource
+    {
+        internal static string UpdaterWebsiteProduction => "https://www.vendor.example/updater";
+    }
+}

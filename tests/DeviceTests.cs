@@ -1,0 +1,84 @@
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace TelriZo.Tests
+{
+    [Collection("Devices")]
+    public class DeviceTests
+    {
+        readonly DevicesFile devices;
+
+        public DeviceTests(DevicesFile devices) => this.devices = devices;
+
+        // Scans as TrayServer.InitManagers does (no service reachable) until all three devices are cached.
+        static DeviceAvailabilityManager Scan(out Device pill, out Device powerGo)
+        {
+            var manager = new DeviceAvailabilityManager("290B", null, null, new ApplicationUpgrade("http://127.0.0.1:9/appcast.xml"));
+            manager.SetDfuManager(new DFUManager(manager));
+            manager.startScanning();
+            Assert.True(DevicesFile.WaitFor(() => { lock (manager.CachedDevices) return manager.CachedDevices.Count == 3; }));
+            lock (manager.CachedDevices)
+            {
+                pill = manager.CachedDevices.First(d => d.productId == "8192");
+                powerGo = manager.CachedDevices.First(d => d.productId == "2048");
+            }
+            return manager;
+        }
+
+        [Fact]
+        public void ConnectsBtpAndBcdDevicesAndRenamesThem()
+        {
+            var manager = Scan(out Device pill, out Device powerGo);
+            Assert.Equal(("200003PL00000001", "Pill Test", "80", false, "3.1.0", "4200", "3", "PILL", "1.0.2"),
+                (pill.deviceSerial, pill.deviceName, pill.batteryLevel, pill.isCharging, pill.firmwareVersion, pill.currentFirmwareId, pill.colorId, pill.DeviceType, pill.GetDeviceBTPVersion));
+            Assert.Equal(("PG0000000001", "Go Test", "55", true, "1.1.0", "2"),
+                (powerGo.deviceSerial, powerGo.deviceName, powerGo.batteryLevel, powerGo.isCharging, powerGo.firmwareVersion, powerGo.colorId));
+
+            Assert.True(manager.SetDeviceName("Pill Renamed", pill.deviceSerial));
+            Assert.True(manager.SetDeviceName("Go Renamed", powerGo.deviceSerial));
+            // An empty name is refused (BTP: by SetNameCommand, BCD: by the device); an unknown serial finds nothing.
+            Assert.False(manager.SetDeviceName("", pill.deviceSerial));
+            Assert.False(manager.SetDeviceName("", powerGo.deviceSerial));
+            Assert.False(manager.SetDeviceName("Nobody", "NOSUCHSERIAL"));
+            lock (manager.CachedDevices)
+                Assert.Equal(new[] { "Go Renamed", "Pill Renamed" }, manager.CachedDevices.Where(d => d.productId != "8448").Select(d => d.deviceName).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void BatteryReadAndUnplugUpdateTheCache()
+        {
+            var manager = Scan(out Device pill, out Device powerGo);
+            try
+            {
+                devices.Write(DevicesFile.PillXL, DevicesFile.Pill.Replace("battery=80; charging=0", "battery=21; charging=1"), DevicesFile.PowerGo.Replace("battery=55", "battery=9"), DevicesFile.DfuMode);
+                Thread.Sleep(2500);
+                manager.GetBatteryLevel(pill.deviceSerial);
+                manager.GetBatteryLevel(powerGo.deviceSerial);
+                Assert.Equal(("21", true, "9"), (pill.batteryLevel, pill.isCharging, powerGo.batteryLevel));
+
+                devices.Write(DevicesFile.PillXL, DevicesFile.Pill, DevicesFile.DfuMode);
+                Assert.True(DevicesFile.WaitFor(() => { lock (manager.CachedDevices) return !manager.CachedDevices.Contains(powerGo); }));
+            }
+            finally
+            {
+                devices.Write(DevicesFile.All);
+            }
+        }
+
+        [Fact]
+        public void SerialPortQueryListsOnlyTheVendorsDevicesInDfuMode()
+        {
+            using (var command = new PelneZa.Commands.GetDevicesCommand())
+            {
+                command.Execute();
+                var query = new QuerySerialPort();
+                query.GetSerialDeviceInfo("1234");
+                Assert.Equal(new[] { "2006" }, query.DevicePIDs);
+                query = new QuerySerialPort();
+                query.GetSerialDeviceInfo("290B");
+                Assert.Empty(query.DevicePIDs);
+            }
+        }
+    }
+}
