@@ -43,7 +43,7 @@ namespace TelriZo
              return firmware;
          }
 
-         private Firmware GetResponse(JObject reponse)
+         internal static Firmware GetResponse(JObject reponse)
          {
              Firmware fw = null;
              if (reponse != null)

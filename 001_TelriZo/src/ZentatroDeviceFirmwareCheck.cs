@@ -29,14 +29,7 @@ namespace TelriZo
             {
                 JObject reply = zentatroHttpPost.GetResponseJSON(HttpRequestType.FirmwareCheck, request, device.deviceSerial, ZentatroContentType.JsonFormat);
                 Logger.LogInfo("Response to firmware check: " + reply.ToString());
-                JToken fw = reply["data"]["product_firmware"];
-                if (reply["code"].ToString() == "200" && fw.HasValues)
-                {
-                    firmware = new Firmware(Text(fw, "firmware_id"), null, Text(fw, "firmware_created"), null,
-                                            Text(fw, "firmware_description"), Text(fw, "firmware_version_major"),
-                                            Text(fw, "firmware_version_minor"), Text(fw, "firmware_version_revision"), null,
-                                            Text(fw, "firmware_file_url"), null, null, null, null, Text(fw, "firmware_codename"));
-                }
+                firmware = GetLatestFirmwareData.GetResponse(reply);
             }
             catch (Exception ex)
             {
@@ -48,11 +41,6 @@ namespace TelriZo
         public Firmware GetFirmware()
         {
             return firmware;
-        }
-
-        private static string Text(JToken token, string name)
-        {
-            return token[name].ToString();
         }
     }
 }

@@ -367,7 +367,7 @@ void sim_reset(sim_dev *d, unsigned pid, int new_fw, unsigned fwid, const unsign
 
 /* ---- devices file ---- */
 
-static char *read_text(const char *path)
+static char *read_text(const char *path, size_t *size)
 {
     FILE *f = fopen(path, "rb");
     if (!f)
@@ -381,6 +381,8 @@ static char *read_text(const char *path)
     }
     fclose(f);
     buf[len] = 0;
+    if (size)
+        *size = len;
     return buf;
 }
 
@@ -451,12 +453,12 @@ static void scan_file(void)
     unsigned delay = 0;
     if (!path || !*path)
         path = "stubs/devices.txt";
-    text = read_text(path);
+    text = read_text(path, NULL);
     if (!text)
         return;
     /* a file caught half-written is skipped this round */
     sleep_ms(100);
-    again = read_text(path);
+    again = read_text(path, NULL);
     if (!again || strcmp(text, again)) {
         free(text);
         free(again);
@@ -639,20 +641,11 @@ EXPORT int bc_device_hid_send_report(void *handle, const uint8_t *data, uint32_t
 
 int sim_read_marker(const char *path, int *loader, unsigned *fwid, unsigned *fw)
 {
-    FILE *f = fopen(path, "rb");
-    size_t cap = 1 << 16, len = 0, n;
-    char *buf, *p, *end;
+    size_t len;
+    char *buf = read_text(path, &len), *p, *end;
     int has_id = 0, has_ver = 0, found;
-    if (!f)
+    if (!buf)
         return 0;
-    buf = malloc(cap + 1);
-    while ((n = fread(buf + len, 1, cap - len, f)) > 0) {
-        len += n;
-        if (len == cap)
-            buf = realloc(buf, (cap *= 2) + 1);
-    }
-    fclose(f);
-    buf[len] = 0;
     p = memmem(buf, len, "TELRIZO-FW ", 11);
     found = p != NULL;
     *loader = 0;
