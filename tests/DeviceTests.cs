@@ -67,6 +67,14 @@ namespace TelriZo.Tests
         }
 
         [Fact]
+        public void DeepCloneCopiesADeviceWithItsTimerAndSubscribers()
+        {
+            var device = new Device { deviceSerial = "S1", deviceName = "Pill" };
+            device.OnBatteryTimerTick += d => { };
+            Assert.Equal(device, Device.DeepClone(device));
+        }
+
+        [Fact]
         public void SerialPortQueryListsOnlyTheVendorsDevicesInDfuMode()
         {
             using (var command = new PelneZa.Commands.GetDevicesCommand())

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -52,6 +53,26 @@ namespace TelriZo.Tests
         {
             TrayServer.cultureString = "en-US";
             Assert.Empty(new ContextMenuControl(Devices(0), appUpdate, deviceInDfu).Controls.OfType<Button>());
+        }
+
+        // The culture may come in underscore form ("en_US"); the device name and version are drawn all the same.
+        [Fact]
+        public void DeviceItemDrawsNameAndVersionWithAnUnderscoreCulture()
+        {
+            TrayServer.cultureString = "en_US";
+            var item = new ConnectedDevicesItem(Devices(1)[0]);
+            foreach (string paint in new[] { "lblDevName_Paint", "pnlVersion_Paint" })
+            {
+                using (var bitmap = new Bitmap(300, 40))
+                using (var g = Graphics.FromImage(bitmap))
+                {
+                    g.Clear(Color.White);
+                    typeof(ConnectedDevicesItem).GetMethod(paint, BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(item, new object[] { null, new PaintEventArgs(g, new Rectangle(0, 0, 300, 40)) });
+                    Assert.Contains(Enumerable.Range(0, 300 * 40), i => bitmap.GetPixel(i % 300, i / 300).R < 128);
+                }
+            }
+            TrayServer.cultureString = "en-US";
         }
 
         [Fact]

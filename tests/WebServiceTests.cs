@@ -60,17 +60,18 @@ namespace TelriZo.Tests
             Assert.Equal("REGISTERED ALREADY_REGISTERED True 4300 3.2.0 Pill 0", Run(RegisterAndCheck));
         }
 
-        // The token hashes the serial with its NUL padding, the request carries the serial without it.
+        // The token hashes the serial without its NUL padding, as the request carries it, on every call.
         static void RegisterPadded()
         {
-            Result(new RegisterDevice().RegisterZentatroDevice(Pill("ABCDEF123456\0\0")),
+            Device padded = Pill("ABCDEF123456\0\0");
+            Result(new RegisterDevice().RegisterZentatroDevice(padded), padded.GetToken() == Pill("ABCDEF123456\0").GetToken(),
                    new ZentatroDeviceFirmwareCheck(new ZentatroHttpPostImpl(), Pill("ABCDEF123456\0")).FirmwareAvailable());
         }
 
         [Fact]
-        public void RefusesDeviceWhoseTokenDoesNotVerify()
+        public void RegistersDeviceWhoseSerialHasNulPadding()
         {
-            Assert.Equal("INVALID_TOKEN False", Run(RegisterPadded));
+            Assert.Equal("REGISTERED True True", Run(RegisterPadded));
         }
     }
 }

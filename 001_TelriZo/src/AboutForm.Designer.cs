@@ -15,6 +15,13 @@ namespace TelriZo
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                titleFont.Dispose();
+                versionFont.Dispose();
+                companyFont.Dispose();
+                blackBrush.Dispose();
+            }
             base.Dispose(disposing);
         }
 

@@ -19,8 +19,8 @@ namespace TelriZo
 
         public int GetNextAvailablePort()
         {
-            // counter keeps growing with each check, and the clamp keeps the index within the
-            // three entries.
+            // counter counts the ports checked by the last ReturnAvailablePort, and the clamp keeps
+            // the index within the three entries.
             return dedicatedPorts[counter >= 3 ? 2 : counter];
         }
 
@@ -28,6 +28,7 @@ namespace TelriZo
         {
 
 
+            counter = 0;
             foreach (int port in dedicatedPorts)
             {
                 bool isPortAvailable = true;
@@ -41,6 +42,14 @@ namespace TelriZo
                     {
                         isPortAvailable = false;
                         break;
+                    }
+                }
+                // A port that is only listened on has no connection yet, and is taken all the same.
+                foreach (System.Net.IPEndPoint listener in ipGlobalProperties.GetActiveTcpListeners())
+                {
+                    if (listener.Port == port)
+                    {
+                        isPortAvailable = false;
                     }
                 }
                 // counter is increased before the return, so it is one past the index of the

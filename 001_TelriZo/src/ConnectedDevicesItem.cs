@@ -33,6 +33,7 @@ namespace TelriZo
         private SolidBrush blackBrush, redBrush, grayBrush;
         private Pen linePen = new Pen(Color.FromArgb(229, 229, 229));
         private string URL = Properties.URLResource.UpdaterWebsiteProduction;
+        private string cultureString;
         private int arrowX;
 
         /// <summary>
@@ -40,9 +41,9 @@ namespace TelriZo
         /// </summary>
         public ConnectedDevicesItem(Device dev)
         {
-            string cultureString = TrayServer.cultureString;
+            cultureString = TrayServer.cultureString;
             // Turns a culture name such as "en_US" into "en-US" before it is added as the locale
-            // query value.
+            // query value and used for painting.
             cultureString = cultureString.Replace("_", "-");
             URL += "?locale=";
             URL += cultureString;
@@ -198,7 +199,7 @@ namespace TelriZo
                 try
                 {
                     // Draws the caption of the control.
-                    string dvcName = device.deviceName.ToUpper(new System.Globalization.CultureInfo(TrayServer.cultureString));
+                    string dvcName = device.deviceName.ToUpper(new System.Globalization.CultureInfo(cultureString));
                     // The ellipsis width is measured once so each trial length in the loop below
                     // reserves room for it.
                     SizeF sz = g.MeasureString("...", ftDeviceName);
@@ -343,9 +344,9 @@ namespace TelriZo
                 string codeName = "";
                 // A code name stored as the text "NULL" is treated like a null one, so only the
                 // firmware version is drawn.
-                if (Device.CodeName != null && Device.CodeName.ToUpper(new System.Globalization.CultureInfo(TrayServer.cultureString)) != "NULL")
+                if (Device.CodeName != null && Device.CodeName.ToUpper(new System.Globalization.CultureInfo(cultureString)) != "NULL")
                     codeName = Device.CodeName + " ";
-                g.DrawString(codeName.ToUpper(new System.Globalization.CultureInfo(TrayServer.cultureString)) + device.firmwareVersion, ftUpdate, blackBrush, 0, 6);
+                g.DrawString(codeName.ToUpper(new System.Globalization.CultureInfo(cultureString)) + device.firmwareVersion, ftUpdate, blackBrush, 0, 6);
             }
             catch (Exception ex)
             {

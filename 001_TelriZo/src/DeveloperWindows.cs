@@ -147,6 +147,9 @@ namespace TelriZo {
             if (disposing && (components != null)) {
                 components.Dispose();
             }
+            if (disposing && devices != null) {
+                devices.DiscoveredDevices -= devices_DiscoveredDevices;
+            }
             base.Dispose(disposing);
         }
 

@@ -10,7 +10,8 @@ namespace TelriZo
     using BCrypt.Net;
     /// <summary>
     /// Must stay serializable because DeepClone runs it through BinaryFormatter; every field type
-    /// reachable from here must be serializable too, or cloning throws.
+    /// reachable from here must be serializable too, or be marked NonSerialized (the timer, the
+    /// library objects and the event subscribers, which a deep clone leaves unset), or cloning throws.
     /// </summary>
     [Serializable]
     public class Device : ICloneable
@@ -29,14 +30,18 @@ namespace TelriZo
         private string devicePath;
         private IntPtr deviceHandle;
         private IntPtr deviceContext;
+        [NonSerialized]
         private PelneZa.PelneZa btpLib;
+        [NonSerialized]
         private BixHidWin bixLib;
+        [NonSerialized]
         private Timer batteryTimer;
         private bool _inDfu;
         private int verMajor;
         private int verMinor;
         private int verRevision;
         private string codeName;
+        [field: NonSerialized]
         public event BatteryTimerTick OnBatteryTimerTick;
         public Firmware LatestFirmware { get; set; }
         public MSPUpgradable MspUpgradable { get; set; }
@@ -220,7 +225,7 @@ namespace TelriZo
             if (obj.GetType() != typeof(Device))
                 return false;
 
-            if (deviceSerial != null && deviceSerial.Equals(((Device)obj).deviceSerial) && deviceName.Equals(((Device)obj).deviceName))
+            if (deviceSerial != null && deviceSerial.Equals(((Device)obj).deviceSerial) && string.Equals(deviceName, ((Device)obj).deviceName))
             {
                 return true;
             }
@@ -268,9 +273,10 @@ namespace TelriZo
             string tokenString = "";
             try
             {
-                // Arguments are evaluated left to right, so the password is the serial read before
-                // CreateSalt trims it. Any failure is logged and yields an empty token.
-                tokenString = BCrypt.HashPassword(deviceSerial, CreateSalt());
+                // CreateSalt trims the serial first, so the password is the trimmed serial on every
+                // call. Any failure is logged and yields an empty token.
+                string salt = CreateSalt();
+                tokenString = BCrypt.HashPassword(deviceSerial, salt);
             }
             catch (Exception ex)
             {

@@ -84,13 +84,15 @@ namespace TelriZo
                 var t3 = parts[2];
                 var regpath =
                     "SYSTEM\\CurrentControlSet\\Enum\\" + t1 + "\\" + t2 + "\\" + t3;
-                var key =
-                    Registry.LocalMachine.OpenSubKey(regpath);
-                if (key != null)
+                using (var key =
+                    Registry.LocalMachine.OpenSubKey(regpath))
                 {
-                    var val = key.GetValue("FriendlyName");
-                    if (val != null)
-                        return val.ToString();
+                    if (key != null)
+                    {
+                        var val = key.GetValue("FriendlyName");
+                        if (val != null)
+                            return val.ToString();
+                    }
                 }
             }
 

@@ -62,8 +62,7 @@ namespace TelriZo
                 {
                        
                     Logger.LogChatty("LocalHostHandler using Stream and TextWriter");
-                    using (Stream output = response.Send())
-                    using (TextWriter tw = new StreamWriter(output))
+                    using (TextWriter tw = new StringWriter())
                     {
 
                         if (request.Method == "GET")
@@ -81,6 +80,8 @@ namespace TelriZo
                             string noDevice = "No device found";
                             tw.WriteLine(noDevice);
                         }
+                        // Sent once the status is known: a status set after Send() would not reach the client.
+                        response.SendBuffer(Encoding.UTF8.GetBytes(tw.ToString()), "application/json");
                     }
                 }
 
@@ -89,6 +90,7 @@ namespace TelriZo
             catch (Exception ex)
             {
                 Logger.LogError("Exception in LocalHostHandler.HandleRequest: " + ex.Message);
+                response.Status = HTTPServerResponse.HTTPStatus.InternalServerError;
             }
             Logger.LogChatty("Exiting LocalHostHandler.HandleRequest");
 
@@ -106,20 +108,27 @@ namespace TelriZo
                     if (request.URI == "/devices/" + device.device.deviceSerial + "/newname")
                     {
 
-                        Stream requestStream = request.GetRequestStream();
-                        StreamReader streamReader = new StreamReader(requestStream, Encoding.UTF8);
-                        string reqString = streamReader.ReadToEnd();
-                        int size = reqString.Length;
-                        if (reqString.Length > MAX_NEWNAME_SYMBOLS)
+                        string deviceName;
+                        using (Stream requestStream = request.GetRequestStream())
+                        using (StreamReader streamReader = new StreamReader(requestStream, Encoding.UTF8))
                         {
-                            size = MAX_NEWNAME_SYMBOLS;
+                            string reqString = streamReader.ReadToEnd();
+                            // A body without the field renames to the empty name, which is refused.
+                            if (!reqString.StartsWith("device_name="))
+                            {
+                                reqString = "device_name=";
+                            }
+                            int size = reqString.Length;
+                            if (reqString.Length > MAX_NEWNAME_SYMBOLS)
+                            {
+                                size = MAX_NEWNAME_SYMBOLS;
+                            }
+                            deviceName = reqString.Substring("device_name=".Length, size - "device_name=".Length);
+                            streamReader.Close();
+                            requestStream.Close();
                         }
-                        string deviceName = reqString.Substring("device_name=".Length, size - "device_name=".Length);
-                        streamReader.Close();
-                        requestStream.Close();
 
                         deviceName = System.Web.HttpUtility.UrlDecode(deviceName);
-                        deviceName = Uri.UnescapeDataString(deviceName);
 
                         bool changed = deviceAvailabilityManager.SetDeviceName(deviceName, device.device.deviceSerial);
                         string responseChange = "{ ";
@@ -242,7 +251,9 @@ namespace TelriZo
 
 
             Logger.LogChatty("DoTheResponseForGet: handling request");
-            if (request.URI.ToLower() == "/updateapp")
+            // Only the vendor's pages, whose requests carry their Origin, may start an update; a
+            // request without one may come from any site.
+            if (request.URI.ToLower() == "/updateapp" && request.Origin.Length != 0)
             {
                 Logger.LogInfo("Received updateapp");
                 if (OnDownloadApp != null)
@@ -348,7 +359,7 @@ namespace TelriZo
                 {
                     foreach (PackDevice device in jsonPack.devices)
                     {
-                        if (request.URI.ToLower() == "/devices/" + device.device.deviceSerial.ToLower() + "/update")
+                        if (request.URI.ToLower() == "/devices/" + device.device.deviceSerial.ToLower() + "/update" && request.Origin.Length != 0)
                         {
                             Logger.LogChatty("DoTheResponseForGet: entering /devices/" + device.device.deviceSerial.ToLower() + "/update block");
 

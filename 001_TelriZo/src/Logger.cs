@@ -129,6 +129,10 @@ namespace TelriZo
             {
                 SetLoggingLevel(LoggingLevel.CHATTY);
             }
+            else if (level.Equals(LoggingLevel.FATAL.ToString(), StringComparison.OrdinalIgnoreCase))
+            {
+                SetLoggingLevel(LoggingLevel.FATAL);
+            }
         }
 
         private static void SetLoggingLevel(LoggingLevel level)

@@ -69,11 +69,11 @@ namespace TelriZo
             {
                 if (File.Exists(file))
                 {
-                    Logger.LogDebug(string.Format("File exists: " + file));
+                    Logger.LogDebug(string.Format("File exists: {0}", file));
                     return true;
                 }
 
-                Logger.LogError(string.Format("File does not exist: " + file));
+                Logger.LogError(string.Format("File does not exist: {0}", file));
 
                 return false;
             }

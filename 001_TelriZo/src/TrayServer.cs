@@ -682,8 +682,10 @@ namespace TelriZo
 
         private void hook_KeyPressed(object sender, KeyPressedEventArgs e)
         {
-            var devWindow = new DeveloperWindows(deviceAvailabilityManager, this);
-            devWindow.ShowDialog();
+            using (var devWindow = new DeveloperWindows(deviceAvailabilityManager, this))
+            {
+                devWindow.ShowDialog();
+            }
         }
 
         private void notifyServer_BalloonTipClicked(object sender, EventArgs e)

@@ -1,4 +1,5 @@
-// Stands in for the HybridDSP.Net.HTTP library: collects status, headers and body, written out when the handler returns.
+// Stands in for the HybridDSP.Net.HTTP library: collects status, headers and body, written out when the handler returns;
+// as in the library, the status goes out with the headers at Send() or SendBuffer(), so a status set after it is lost.
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
@@ -11,11 +12,13 @@ namespace HybridDSP.Net.HTTP
         public enum HTTPStatus
         {
             OK = 200,
-            NotFound = 404
+            NotFound = 404,
+            InternalServerError = 500
         }
 
         private readonly List<KeyValuePair<string, string>> headers = new List<KeyValuePair<string, string>>();
         private MemoryStream body = new MemoryStream();
+        private HTTPStatus? sentStatus;
 
         public HTTPStatus Status { get; set; } = HTTPStatus.OK;
 
@@ -32,11 +35,13 @@ namespace HybridDSP.Net.HTTP
 
         public Stream Send()
         {
+            sentStatus = Status;
             return body;
         }
 
         public void SendBuffer(byte[] buffer, string contentType)
         {
+            sentStatus = Status;
             headers.RemoveAll(h => h.Key == "Content-Type");
             Add("Content-Type", contentType);
             body = new MemoryStream(buffer);
@@ -46,7 +51,8 @@ namespace HybridDSP.Net.HTTP
         {
             byte[] content = body.ToArray();
             StringBuilder head = new StringBuilder();
-            head.Append("HTTP/1.1 ").Append((int)Status).Append(' ').Append(Regex.Replace(Status.ToString(), "(?<=[a-z])([A-Z])", " $1")).Append("\r\n");
+            HTTPStatus status = sentStatus ?? Status;
+            head.Append("HTTP/1.1 ").Append((int)status).Append(' ').Append(Regex.Replace(status.ToString(), "(?<=[a-z])([A-Z])", " $1")).Append("\r\n");
             foreach (KeyValuePair<string, string> header in headers)
             {
                 head.Append(header.Key).Append(": ").Append(header.Value).Append("\r\n");
