@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using PelneZa.Commands;
 using Xunit;
@@ -72,6 +73,8 @@ namespace TelriZo.Tests
                 Assert.Equal("5100", info.FirmwareId);
                 Assert.Equal(new Version(1, 0, 0, 7), info.Version);
                 Assert.True(device.IsOpened);
+                // The commands below go out on a session of their own.
+                device.BTPDevice.SetSession(1);
 
                 Assert.Equal(new Version(2, 3, 1), device.GetFirmwareVersion().Result);
                 Assert.Equal("02:11:22:33:44:55", device.GetMac().Result);
@@ -84,6 +87,21 @@ namespace TelriZo.Tests
                 Assert.True(device.Disconnect().Result);
                 Assert.False(device.IsOpened);
             }
+        }
+
+        [Fact]
+        public void DisconnectTerminatesTheEngineAndTheDeviceManager()
+        {
+            IntPtr manager = PelneZa.PelneZa.InitDeviceManager(0x290B, null), list;
+            uint count = 0;
+            Assert.Equal(0, PelneZa.PelneZa.bc_device_mgr_get_device_list(manager, out list, ref count));
+            var handles = new IntPtr[count];
+            Marshal.Copy(list, handles, 0, handles.Length);
+            var device = handles.Select(h => new AsyncDevice(new PelneZa.PelneZa(h, manager, "290B", "2100"))).First(d => Pid(d) == 0x2100);
+            Assert.NotNull(device.Connect().Result);
+
+            Assert.Equal(1, device.BTPDevice.Disconnect());
+            Assert.Equal(-1, PelneZa.PelneZa.bc_device_mgr_get_device_list(manager, out list, ref count));
         }
 
         [Fact]

@@ -86,6 +86,7 @@ namespace PelneZa {
 
         IntPtr deviceHandle;
         IntPtr contextPtr;
+        IntPtr deviceManagerContextPtr;
         byte sessionId;
 
         object userContext;
@@ -116,7 +117,7 @@ namespace PelneZa {
         /// </summary>
         public PelneZa(IntPtr bcDeviceHandle, IntPtr contextPtr, string vid, string pid, object userContext = null) {
             deviceHandle = bcDeviceHandle;
-            this.contextPtr = contextPtr;
+            deviceManagerContextPtr = contextPtr;
             UInt16.TryParse(pid, System.Globalization.NumberStyles.AllowHexSpecifier, null, out productID);
             UInt16.TryParse(vid, System.Globalization.NumberStyles.AllowHexSpecifier, null, out vendorID);
             // The object starts out disconnected; only a successful Connect clears this flag.
@@ -461,11 +462,11 @@ namespace PelneZa {
         }
 
         /// <summary>
-        /// The same context pointer is passed both to the engine and to the device manager.
+        /// Terminates the engine that InitBTP made and the device manager given to the constructor.
         /// </summary>
         public byte Disconnect() {
             byte ret = btp_terminate_engine(contextPtr);
-            bc_device_mgr_terminate(contextPtr);
+            bc_device_mgr_terminate(deviceManagerContextPtr);
             return ret;
         }
 
@@ -633,9 +634,7 @@ namespace PelneZa {
 
         public void SetSession(byte session) {
             sessionId = session;
-            // The session is created on DeviceHandle, not on the engine context that the other
-            // btp_ calls use.
-            btp_create_session(DeviceHandle, session);
+            btp_create_session(contextPtr, session);
         }
 
         public bool IsDisconnected { 

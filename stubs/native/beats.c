@@ -35,7 +35,7 @@ typedef struct mgr {
     unsigned vid;
     conn_cb_t cb;
     void *cb_ctx;
-    int active;
+    int active, terminated;
     void **list;
 } mgr;
 
@@ -553,7 +553,7 @@ EXPORT void bc_device_mgr_terminate(void *ctx)
     pthread_mutex_lock(&sim_lock);
     for (m = mgrs; m; m = m->next)
         if (m == ctx)
-            m->active = 0;
+            m->active = 0, m->terminated = 1;
     pthread_mutex_unlock(&sim_lock);
 }
 
@@ -565,7 +565,7 @@ EXPORT int bc_device_mgr_get_device_list(void *ctx, void ***devices, unsigned *n
     pthread_mutex_lock(&sim_lock);
     for (m = mgrs; m && m != ctx; m = m->next)
         ;
-    if (!m) {
+    if (!m || m->terminated) {
         pthread_mutex_unlock(&sim_lock);
         return -1;
     }

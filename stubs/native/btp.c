@@ -1,6 +1,7 @@
 /* Stand-in for libBtp.dll, the BTP engine: frames a command and its data (header: 0xB7, command LE16,
  * status, length LE16), hands the frame to ready_to_send in chunks of the size the caller asks for,
- * reassembles received chunks and calls client_action once per complete frame. */
+ * reassembles received chunks and calls client_action once per complete frame. A command goes out on
+ * session 0 or on a session that btp_create_session made on that engine. */
 #include <stdlib.h>
 #include <string.h>
 #include "sim.h"
@@ -15,6 +16,7 @@ typedef struct engine {
     client_action_t action;
     void *thread_safety;
     int terminated;
+    uint8_t sessions[256];         /* 1: made by btp_create_session */
     btp_rx rx;
     pthread_mutex_t m;
 } engine;
@@ -85,13 +87,17 @@ EXPORT uint8_t btp_init_engine_ex(void **ctx, ready_to_send_t ready, client_acti
 
 EXPORT uint8_t btp_create_session(void *ctx, uint8_t session)
 {
+    engine *e = find_engine(ctx);
+    if (!e)
+        return 0;
+    e->sessions[session] = 1;
     return 1;
 }
 
 EXPORT uint8_t btp_send_command(void *ctx, uint16_t cmd, const uint8_t *data, uint32_t len, uint32_t chunk_size, uint8_t session)
 {
     engine *e = find_engine(ctx);
-    if (!e || len > BTP_MAX_DATA || chunk_size == 0)
+    if (!e || len > BTP_MAX_DATA || chunk_size == 0 || (session && !e->sessions[session]))
         return 0;
     uint8_t *frame = malloc(BTP_HDR + len);
     uint32_t total = btp_frame(frame, cmd, 0, data, data ? len : 0);
