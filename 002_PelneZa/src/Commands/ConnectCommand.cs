@@ -72,10 +72,12 @@ namespace PelneZa.Commands
                         // Takes bytes 8 to 15 of the reply: bytes 15 and 14 give major and minor,
                         // and bytes 13 and 12 form the revision as high byte times 65536 plus low
                         // byte. For example, bytes 4=1 and 5=2 give revision 131073.
-                        byte[] ba = new byte[8];
-                        Array.Copy(data, 8, ba, 0, 8);
-                        deviceInfo.Version = new Version(ba[7], ba[6], 0, (int)((uint)ba[5] << 16) + ba[4]);
-                        messageHandled = true;
+                        if (data != null) {
+                            byte[] ba = new byte[8];
+                            Array.Copy(data, 8, ba, 0, 8);
+                            deviceInfo.Version = new Version(ba[7], ba[6], 0, (int)((uint)ba[5] << 16) + ba[4]);
+                            messageHandled = true;
+                        }
                         break;
                     }
             }
