@@ -157,15 +157,16 @@ namespace PelneZa {
 
         /// <summary>
         /// Native connection callback: event 0 adds the handle to the list, event 1 removes it, and
-        /// any other value only notifies. The list is not locked, so calls from other threads race
-        /// with DeviceCount and GetDevice.
+        /// any other value only notifies. The list is locked, as in DeviceCount and GetDevice.
         /// </summary>
         public static void OnConnection(IntPtr context, IntPtr device_handle, int connection_event, IntPtr callback_context) {
-            if (connection_event == 0) {
-                detectedDevices.Add(device_handle);
-            }
-            else if (connection_event == 1) {
-                detectedDevices.Remove(device_handle);
+            lock (detectedDevices) {
+                if (connection_event == 0) {
+                    detectedDevices.Add(device_handle);
+                }
+                else if (connection_event == 1) {
+                    detectedDevices.Remove(device_handle);
+                }
             }
             // The description is fetched but its result is not used here.
             BCDeviceData deviceData = new BCDeviceData();
@@ -178,7 +179,9 @@ namespace PelneZa {
 
         public static int DeviceCount {
             get {
-                return detectedDevices.Count;
+                lock (detectedDevices) {
+                    return detectedDevices.Count;
+                }
             }
         }
 
@@ -188,7 +191,9 @@ namespace PelneZa {
         /// </summary>
         public static IntPtr GetDevice(int index) {
             try {
-                return detectedDevices[index];
+                lock (detectedDevices) {
+                    return detectedDevices[index];
+                }
             }
             catch (ArgumentOutOfRangeException) {
                 return IntPtr.Zero;
@@ -200,8 +205,11 @@ namespace PelneZa {
         /// IntPtr.Zero if none does. Each call queries every handle in turn.
         /// </summary>
         public static IntPtr GetDevice(uint productId) {
-
-            foreach (var Handle in detectedDevices) {
+            IntPtr[] handles;
+            lock (detectedDevices) {
+                handles = detectedDevices.ToArray();
+            }
+            foreach (var Handle in handles) {
                 BCDeviceData deviceData = new BCDeviceData();
                 GetDeviceDescription(Handle, ref deviceData);
 

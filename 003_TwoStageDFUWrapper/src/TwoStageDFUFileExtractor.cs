@@ -96,9 +96,11 @@ namespace TwoStageDFUWrapper
                                 // File.Create overwrites an existing file. If the second extension
                                 // fails, the first file has already been written and stays on disk
                                 // even though false is returned.
-                                BinaryWriter bout = new BinaryWriter(File.Create(dfuFiles[fileIndex]));
-                                bout.Write(extensionData.extensionPayload);
-                                bout.Close();
+                                using (BinaryWriter bout = new BinaryWriter(File.Create(dfuFiles[fileIndex])))
+                                {
+                                    bout.Write(extensionData.extensionPayload);
+                                    bout.Close();
+                                }
                             }
                             else
                             {

@@ -143,6 +143,7 @@ namespace PelneZa.Commands {
             }
 
             bool error = true;
+            Exception fault = null;
 
             TaskCompletionSource<T> tcs =new TaskCompletionSource<T>();
             Task.Run(() =>
@@ -156,6 +157,7 @@ namespace PelneZa.Commands {
                     Task.WaitAny(c, Task.Delay(DEVICE_COMMAND_TIMEOUT));
                     if (!c.IsCompleted|| c.Exception!=null)
                     {
+                        fault = c.Exception?.InnerException;
                         continue;
                     }
                     // The callback slot is cleared before the result is published, so a
@@ -170,7 +172,7 @@ namespace PelneZa.Commands {
                 if (error)
                 {
                     Interlocked.Exchange(ref currentCommandCallback, null);
-                    tcs.SetException(new CommandTimeoutException());
+                    tcs.SetException(fault ?? new CommandTimeoutException());
                 }
             }).ConfigureAwait(false);
 
