@@ -86,6 +86,7 @@ namespace PelneZa {
 
         IntPtr deviceHandle;
         IntPtr contextPtr;
+        IntPtr deviceManagerContextPtr;
         byte sessionId;
 
         object userContext;
@@ -116,7 +117,7 @@ namespace PelneZa {
         /// </summary>
         public PelneZa(IntPtr bcDeviceHandle, IntPtr contextPtr, string vid, string pid, object userContext = null) {
             deviceHandle = bcDeviceHandle;
-            this.contextPtr = contextPtr;
+            deviceManagerContextPtr = contextPtr;
             UInt16.TryParse(pid, System.Globalization.NumberStyles.AllowHexSpecifier, null, out productID);
             UInt16.TryParse(vid, System.Globalization.NumberStyles.AllowHexSpecifier, null, out vendorID);
             // The object starts out disconnected; only a successful Connect clears this flag.
@@ -156,15 +157,16 @@ namespace PelneZa {
 
         /// <summary>
         /// Native connection callback: event 0 adds the handle to the list, event 1 removes it, and
-        /// any other value only notifies. The list is not locked, so calls from other threads race
-        /// with DeviceCount and GetDevice.
+        /// any other value only notifies. The list is locked, as in DeviceCount and GetDevice.
         /// </summary>
         public static void OnConnection(IntPtr context, IntPtr device_handle, int connection_event, IntPtr callback_context) {
-            if (connection_event == 0) {
-                detectedDevices.Add(device_handle);
-            }
-            else if (connection_event == 1) {
-                detectedDevices.Remove(device_handle);
+            lock (detectedDevices) {
+                if (connection_event == 0) {
+                    detectedDevices.Add(device_handle);
+                }
+                else if (connection_event == 1) {
+                    detectedDevices.Remove(device_handle);
+                }
             }
             // The description is fetched but its result is not used here.
             BCDeviceData deviceData = new BCDeviceData();
@@ -177,7 +179,9 @@ namespace PelneZa {
 
         public static int DeviceCount {
             get {
-                return detectedDevices.Count;
+                lock (detectedDevices) {
+                    return detectedDevices.Count;
+                }
             }
         }
 
@@ -187,7 +191,9 @@ namespace PelneZa {
         /// </summary>
         public static IntPtr GetDevice(int index) {
             try {
-                return detectedDevices[index];
+                lock (detectedDevices) {
+                    return detectedDevices[index];
+                }
             }
             catch (ArgumentOutOfRangeException) {
                 return IntPtr.Zero;
@@ -199,8 +205,11 @@ namespace PelneZa {
         /// IntPtr.Zero if none does. Each call queries every handle in turn.
         /// </summary>
         public static IntPtr GetDevice(uint productId) {
-
-            foreach (var Handle in detectedDevices) {
+            IntPtr[] handles;
+            lock (detectedDevices) {
+                handles = detectedDevices.ToArray();
+            }
+            foreach (var Handle in handles) {
                 BCDeviceData deviceData = new BCDeviceData();
                 GetDeviceDescription(Handle, ref deviceData);
 
@@ -461,11 +470,11 @@ namespace PelneZa {
         }
 
         /// <summary>
-        /// The same context pointer is passed both to the engine and to the device manager.
+        /// Terminates the engine that InitBTP made and the device manager given to the constructor.
         /// </summary>
         public byte Disconnect() {
             byte ret = btp_terminate_engine(contextPtr);
-            bc_device_mgr_terminate(contextPtr);
+            bc_device_mgr_terminate(deviceManagerContextPtr);
             return ret;
         }
 
@@ -633,9 +642,7 @@ namespace PelneZa {
 
         public void SetSession(byte session) {
             sessionId = session;
-            // The session is created on DeviceHandle, not on the engine context that the other
-            // btp_ calls use.
-            btp_create_session(DeviceHandle, session);
+            btp_create_session(contextPtr, session);
         }
 
         public bool IsDisconnected { 
