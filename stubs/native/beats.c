@@ -5,8 +5,10 @@
  * Devices file: path in env TELRIZO_DEVICES (default stubs/devices.txt from the current directory), read
  * every second. One device per line, fields key=value separated by ';', '#' starts a comment line:
  *   vid=290B; pid=2000; serial=PL12345678; name=My Pill; colour=3; fwid=4200; fw=3.1.0; btp=1.0.2;
- *   battery=80; charging=0[; mac=02:11:22:33:44:55]
- * vid/pid hex, colour/fwid/battery decimal, fw/btp a.b.c. A new line plugs a device in (arrival
+ *   battery=80; charging=0[; mac=02:11:22:33:44:55][; silent=03EA][; session=1]
+ * vid/pid hex, colour/fwid/battery decimal, fw/btp a.b.c; silent: a BTP command (hex) the device leaves
+ * unanswered; session: the active update session a BCD device reports (1 IAP, 2 SPP: an update over
+ * another transport), 3 while it takes a transfer over USB. A new line plugs a device in (arrival
  * callback), a removed line unplugs it (removal callback); battery and charging of a plugged device
  * follow the file, the other fields are read at plug-in; a name set by the program and flashed firmware
  * are kept by the device (in memory) and win over the file when it is plugged in again.
@@ -219,6 +221,8 @@ static void handle_btp(sim_dev *d, uint16_t cmd, const uint8_t *data, uint32_t l
     pthread_mutex_lock(&sim_lock);
     s = *d;
     pthread_mutex_unlock(&sim_lock);
+    if (s.silent && cmd == s.silent)
+        return;
     switch (cmd) {
     case 0x08: /* START_HANDSHAKE: colour, serial, firmware id, BTP version, end of handshake */
         b[0] = (uint8_t)s.colour;
@@ -432,6 +436,10 @@ static int parse_line(char *line, sim_dev *s)
             s->battery = (unsigned)strtoul(v, NULL, 10);
         else if (!strcmp(k, "charging"))
             s->charging = strtoul(v, NULL, 10) != 0;
+        else if (!strcmp(k, "silent"))
+            s->silent = (unsigned)strtoul(v, NULL, 16);
+        else if (!strcmp(k, "session"))
+            s->session = (unsigned)strtoul(v, NULL, 10);
         else if (!strcmp(k, "mac"))
             has_mac = sscanf(v, "%x:%x:%x:%x:%x:%x", &m[0], &m[1], &m[2], &m[3], &m[4], &m[5]) == 6;
     }

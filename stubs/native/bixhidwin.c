@@ -94,8 +94,8 @@ void sim_bcd_command(sim_dev *d, report *r)
     case 0x0152: /* GET_BOOTMODE: 0 = application */
         r->resp[0] = 0, r->resp_len = 1;
         break;
-    case 0x0188: /* GET_ACTIVE_UPDATE_SESSION: 3 = USB (this transfer), 0 = none */
-        r->resp[0] = d->updating ? 3 : 0, r->resp_len = 1;
+    case 0x0188: /* GET_ACTIVE_UPDATE_SESSION: 3 = USB (this transfer), else the file's session (0 = none) */
+        r->resp[0] = d->updating ? 3 : (uint8_t)d->session, r->resp_len = 1;
         break;
     default:
         r->status = 1;

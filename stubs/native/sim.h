@@ -40,7 +40,7 @@ typedef struct report {
 
 typedef struct sim_dev {
     struct sim_dev *next;          /* every instance ever made; handles stay valid */
-    unsigned vid, pid, colour, fwid, fw[3], btp[3], battery, charging;
+    unsigned vid, pid, colour, fwid, fw[3], btp[3], battery, charging, silent, session;
     uint8_t mac[6];
     char serial[64], name[256];
     int present, rebooting, updating, prep_dfu, abort_transfer;
