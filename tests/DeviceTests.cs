@@ -1,5 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using PelneZa.Commands;
 using Xunit;
 
 namespace TelriZo.Tests
@@ -59,10 +62,63 @@ namespace TelriZo.Tests
 
                 devices.Write(DevicesFile.PillXL, DevicesFile.Pill, DevicesFile.DfuMode);
                 Assert.True(DevicesFile.WaitFor(() => { lock (manager.CachedDevices) return !manager.CachedDevices.Contains(powerGo); }));
+                // Plugged in again while the others are known, it is handshaken and cached again.
+                devices.Write(DevicesFile.All);
+                Assert.True(DevicesFile.WaitFor(() => { lock (manager.CachedDevices) return manager.CachedDevices.Any(d => d.deviceSerial == powerGo.deviceSerial); }));
             }
             finally
             {
                 devices.Write(DevicesFile.All);
+            }
+        }
+
+        // The first device of this product id that GetDevicesCommand has added.
+        internal static AsyncDevice Added(List<AsyncDevice> added, ushort pid)
+        {
+            var data = new PelneZa.BCDeviceData();
+            AsyncDevice a = null;
+            Assert.True(DevicesFile.WaitFor(() => { lock (added) return (a = added.Find(d => PelneZa.PelneZa.GetDeviceDescription(d.Handle, ref data) == 0 && data.ProductId == pid)) != null; }));
+            return a;
+        }
+
+        // Devices that leave one command unanswered (stand-in field silent): a failed handshake gives
+        // no device, and graceful DFU answers false when its connect or its start command fails. The
+        // MSP state read from a Studio Wireless is not handed on to the device connected next.
+        [Fact]
+        public void FailedCommandsGiveNoDeviceAndNoGracefulDfu()
+        {
+            devices.Write(DevicesFile.All.Concat(new[] {
+                "vid=290B; pid=0200; serial=SW0000000001; name=Wireless Test; colour=1; fwid=900; fw=1.3.0; btp=1.0.2; battery=70; charging=0",
+                "vid=290B; pid=2600; serial=PP0000000001; name=Plus Test; colour=2; fwid=2600; fw=1.3.0; btp=1.0.2; battery=70; charging=0; silent=03EA",
+                "vid=290B; pid=1200; serial=ST0000000001; name=Studio Test; colour=1; fwid=1200; fw=1.5.0; btp=1.0.1; battery=70; charging=0; silent=0008" }).ToArray());
+            try
+            {
+                using (var command = new GetDevicesCommand())
+                {
+                    var added = new List<AsyncDevice>();
+                    command.OnAdd += (s, d) => { lock (added) added.Add(d); };
+                    command.Execute();
+                    Device Arrived(ushort pid)
+                    {
+                        AsyncDevice a = Added(added, pid);
+                        return new Device { DeviceHandle = a.Handle, vendorId = "10507", productId = pid.ToString(), BTPObjectd = a.BTPDevice };
+                    }
+                    var manager = new DeviceManager("290B");
+                    Device wireless = manager.ConnectToConnectedDevice_BTP("", 0x290B, 0x200, Arrived(0x200));
+                    Device plus = manager.ConnectToConnectedDevice_BTP("", 0x290B, 0x2600, Arrived(0x2600));
+                    Assert.Equal((Device.MSPUpgradable.Yes, Device.MSPUpgradable.Unsupported), (wireless.MspUpgradable, plus.MspUpgradable));
+
+                    Device studio = Arrived(0x1200);
+                    Task<bool> startFails = Task.Run(() => new DeviceManager("290B").GracefulDFU(plus));
+                    Task<bool> connectFails = Task.Run(() => new DeviceManager("290B").GracefulDFU(studio));
+                    Assert.Null(manager.ConnectToConnectedDevice_BTP("", 0x290B, 0x1200, new Device { DeviceHandle = studio.DeviceHandle, vendorId = "10507", productId = "4608" }));
+                    Assert.Equal((false, false), (startFails.Result, connectFails.Result));
+                }
+            }
+            finally
+            {
+                devices.Write(DevicesFile.All);
+                Thread.Sleep(2500);
             }
         }
 

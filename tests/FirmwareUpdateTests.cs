@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using PelneZa.Commands;
 using Xunit;
 
 namespace TelriZo.Tests
@@ -108,6 +110,58 @@ namespace TelriZo.Tests
                 Assert.True(new DownloadManager((d, n) => { dam.IsFlashing = true; dfu.DoSingleStageDFU(d); dam.IsFlashing = false; dam.startScanning(true); }).DownloadUpdate(dev));
                 Assert.True(DevicesFile.WaitFor(() => back != null));
                 Assert.Equal(("1.6.0", "1300", 0), (back.firmwareVersion, back.currentFirmwareId, dfu.Percentage));
+            }
+            finally
+            {
+                devices.Write(DevicesFile.All);
+                Thread.Sleep(2500);
+            }
+        }
+
+        // A BCD device busy with an update over another transport (stand-in field session) is not
+        // flashed; a BCD file that does not unzip, and a flash of a device unplugged before it
+        // starts, are reported as failed flashes.
+        [Fact]
+        public void FlashThatCannotGoAheadFails()
+        {
+            const string busyGo = "vid=290B; pid=0800; serial=PG0000000002; name=Busy Go; colour=2; fwid=870; fw=1.1.0; btp=0.0.0; battery=55; charging=0; session=1";
+            const string studio = "vid=290B; pid=1200; serial=ST00000010; name=Studio Test; colour=1; fwid=1200; fw=1.5.0; btp=1.0.1; battery=80; charging=0";
+            devices.Write(DevicesFile.Pill, busyGo, studio);
+            try
+            {
+                Thread.Sleep(2500);
+                using (var command = new GetDevicesCommand())
+                {
+                    var added = new List<AsyncDevice>();
+                    var removed = new List<AsyncDevice>();
+                    command.OnAdd += (s, d) => { lock (added) added.Add(d); };
+                    command.OnRemove += (s, d) => { lock (removed) removed.Add(d); };
+                    command.Execute();
+                    var dam = new DeviceAvailabilityManager("290B", null, null, null);
+                    var dfu = new DFUManager(dam);
+                    dam.SetDfuManager(dfu);
+                    UpdateFailure.FailureReason? failure = null;
+                    dfu.OnDeviceNeverBack += (d, t, r) => failure = r;
+                    bool? flashed = null;
+                    var download = new DownloadManager((d, n) => flashed = dfu.DoSingleStageDFU(d));
+                    dam.SetDownloadManager(download);
+
+                    Device go = new DeviceManager("290B").ConnectToConnectedDevice_BCD("", 0x290B, 0x0800, new Device { DeviceHandle = DeviceTests.Added(added, 0x0800).Handle, vendorId = "10507", productId = "2048" });
+                    go.LatestFirmware = Dev(0, "powergo_0800_880.zip").LatestFirmware;
+                    Assert.True(download.DownloadUpdate(go));
+                    Assert.True(DevicesFile.WaitFor(() => flashed != null));
+                    Assert.Equal((false, -1, null), (flashed, dfu.Percentage, failure));
+
+                    File.WriteAllText(go.DfuFile = Path.GetTempFileName(), "no zip");
+                    Assert.False(dfu.DoSingleStageDFU(go));
+                    Assert.Equal((UpdateFailure.FailureReason.PackageInvalid, false, false), (failure, dfu.IsFlashingBCD, dfu.DeviceExistInDfu));
+
+                    AsyncDevice gone = DeviceTests.Added(added, 0x1200);
+                    devices.Write(DevicesFile.Pill, busyGo);
+                    Assert.True(DevicesFile.WaitFor(() => { lock (removed) return removed.Contains(gone); }));
+                    Assert.False(dfu.DoSingleStageDFU(new Device { DeviceHandle = gone.Handle, vendorId = "10507", productId = "4608", DfuFile = Path.GetTempFileName() }));
+                    Assert.Equal(UpdateFailure.FailureReason.DFUPreparingFailed, failure);
+                }
             }
             finally
             {

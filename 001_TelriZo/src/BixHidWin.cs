@@ -567,15 +567,16 @@ namespace TelriZo
             dlManager = devAvailMgr.GetDownloadManager();
 
 
-            // Values 0 to 3 all end the poll with success, so the transfer goes on even when
-            // another transport is reported busy. Only values above 3 keep polling.
+            // Values 0 and 3 end the poll with success. Values 1 and 2 (an update over another
+            // transport) end it with failure, so no second transfer starts. Only values above 3
+            // keep polling.
             for (var i = 0; i < ACTIVE_UPDATE_SESSION_MAX_RETRIES; i++)
             {
                 Byte activeSession = this.GetActiveUpdateSession();
                 if (activeSession == 1 || activeSession == 2)
                 {
                     Logger.LogError(string.Format("*** Transfer in progress over another transport {0} ***", activeSession));
-                    success = true;
+                    success = false;
                     break;
                 }
                 else if (activeSession == 0 || activeSession == 3)

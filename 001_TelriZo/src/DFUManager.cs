@@ -336,7 +336,12 @@ namespace TelriZo
 
         private void reenumerationTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            StopDfuAndReport(UpdateFailure.FailureReason.ReenumerationTimeout);
+            // A tick already under way when the device came back, or when a failure was reported,
+            // finds the timer stopped and reports nothing.
+            if (reenumerationTimer.Enabled)
+            {
+                StopDfuAndReport(UpdateFailure.FailureReason.ReenumerationTimeout);
+            }
         }
 
         /// <summary>
@@ -528,8 +533,10 @@ namespace TelriZo
                         if (null == path)
                         {
                             Logger.LogError("*** Unable to unzip FW file! ***");
-                            // Returns while IsFlashingBCD and anyDeviceInDfu are still true, and
-                            // the failure is not reported.
+                            IsFlashingBCD = false;
+                            SetPercentageProgress(DFU_FAILURE_PERCENTAGE);
+                            clock.Stop();
+                            StopDfuAndReport(UpdateFailure.FailureReason.PackageInvalid);
                             return false;
                         }
                         flashedSuccesfully = device.BCDObjectd.TransferFirmware(this.devAvailMang, path);
@@ -545,6 +552,10 @@ namespace TelriZo
                     catch (Exception e)
                     {
                         Logger.LogError(e.Message);
+                        IsFlashingBCD = false;
+                        SetPercentageProgress(DFU_FAILURE_PERCENTAGE);
+                        clock.Stop();
+                        StopDfuAndReport(UpdateFailure.FailureReason.DFUDownloadingFailed);
                     }
                     return flashedSuccesfully;
                 }
@@ -659,14 +670,20 @@ namespace TelriZo
 
                 Logger.LogDebug("DFU Starting");
                 /* Below function is asynchronos, we wait using ManualResetEvent */
+                if (dfuWaiter != null)
+                    dfuWaiter.Dispose();
                 dfuWaiter = new ManualResetEvent(false);
                 if (this.dfuWrapper.Start(dev.DeviceHandle, fileName, dfuProgress))
                 {
                     dfuWaiter.WaitOne();
                 }
+                else
+                {
+                    SetPercentageProgress(DFU_FAILURE_PERCENTAGE);
+                    StopDfuAndReport(UpdateFailure.FailureReason.DFUPreparingFailed);
+                }
                 Logger.LogDebug("DFU Finished");
-                // Success means no failure event arrived. If Start returns false, the method
-                // returns at once and that also counts as success unless -1 was set earlier.
+                // Success means no failure event arrived and the update started.
                 return (percentageProgress != DFU_FAILURE_PERCENTAGE);
             }
             catch (Exception e)
@@ -813,7 +830,7 @@ namespace TelriZo
             {
                 try
                 {
-                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey(regSubKey);
+                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey(regSubKey).Close();
                 }
                 catch (Exception e)
                 {

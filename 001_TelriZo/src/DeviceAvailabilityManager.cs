@@ -260,9 +260,10 @@ namespace TelriZo
         public void MakeConnectionWithHIDDevice(bool postDfu = false)
         {
             Logger.LogInfo(String.Format("currentDevices.Count: {0} cachedDevices.Count: {1} internalDfuManager.IsFlashingBCD: {2}", currentDevices.Count, cachedDevices.Count, internalDfuManager.IsFlashingBCD));
-            // If any device is already known and no BCD flash is running, the head of the queue is
-            // dropped without a handshake. This happens even when it is the device just added.
-            if ((currentDevices.Count > 0 || cachedDevices.Count > 0) && !internalDfuManager.IsFlashingBCD)
+            // If the head of the queue is a device already known (its handle is in currentDevices,
+            // which holds every cached device) and no BCD flash is running, it is dropped without a
+            // second handshake.
+            if (currentDevices.Exists(d => d.DeviceHandle == hidQueue[0].DeviceHandle) && !internalDfuManager.IsFlashingBCD)
             {
                 hidQueue.RemoveAt(0);
             }
@@ -1071,10 +1072,14 @@ namespace TelriZo
         {
             Logger.LogInfo("Start Waiting For Pixie Handle");
             PixieHandle = IntPtr.Zero;
-            // A fresh event is created for each wait. The detection callback sets it when product
-            // 0x201 connects.
-            pixieWaiter = new ManualResetEvent(false);
-            pixieWaiter.WaitOne(HANDLE_WAIT_TIMEOUT_MILLISEC);
+            // A fresh event is created for each wait and released when it ends. The detection
+            // callback sets it when product 0x201 connects.
+            using (ManualResetEvent waiter = new ManualResetEvent(false))
+            {
+                pixieWaiter = waiter;
+                waiter.WaitOne(HANDLE_WAIT_TIMEOUT_MILLISEC);
+                pixieWaiter = null;
+            }
         }
 
         public void ClearPixieWaiter()

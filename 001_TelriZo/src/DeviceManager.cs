@@ -50,8 +50,7 @@ namespace TelriZo
         private bool receivedValueToCheckDevice;
         private object tickerLock = new object();
         /// <summary>
-        /// Carried over between BTP connects. Only a pid 0x200 device resets it, so other devices
-        /// get whatever value the last 0x200 read left.
+        /// Set on every BTP connect: read from a pid 0x200 device, Unsupported for any other.
         /// </summary>
         private Device.MSPUpgradable mspUpgradable = Device.MSPUpgradable.Unsupported;
 
@@ -244,13 +243,13 @@ namespace TelriZo
                         _device.BTPObjectd = new PelneZa.PelneZa(_device.DeviceHandle,_device.DeviceContext,_device.vendorId,_device.productId, null);
 
                         var manager = new PelneZa.Commands.AsyncDevice(_device.BTPObjectd);
-                        // Connect errors are swallowed here. The device comes back with its fields
-                        // as before, not null.
+                        // A failed connect gives null, as the other failures do.
                         Task connectionTask = manager.Connect().ContinueWith(connectTask =>
                         {
                             if (connectTask.Exception != null)
                             {
                                 // smooth recovery required
+                                _device = null;
                             }
                             else
                             {
@@ -319,6 +318,10 @@ namespace TelriZo
                                             mspUpgradable = Device.MSPUpgradable.Unsupported;
                                         }
                                     }
+                                    else
+                                    {
+                                        mspUpgradable = Device.MSPUpgradable.Unsupported;
+                                    }
 
                                 });
 
@@ -371,8 +374,7 @@ namespace TelriZo
         public Device PutMSP430IntoDFU(Device dev) 
         {
             // Opens a new BTP session. If the command fails the session is closed and the
-            // open/close counter goes down. Connect failure is ignored, and the device comes back
-            // with InDFU unchanged.
+            // open/close counter goes down. A failed connect or command gives null.
             lock (threadSafeObj)
             {
                 dev.BTPObjectd = new PelneZa.PelneZa(dev.DeviceHandle, dev.DeviceContext, dev.vendorId, dev.productId, null);
@@ -383,7 +385,7 @@ namespace TelriZo
                     if (connectTask.Exception != null)
                     {
                         // smooth recovery required
-                        // do nothing.
+                        dev = null;
                     }
                     else
                     {
@@ -394,6 +396,7 @@ namespace TelriZo
                                 manager.Close();
                                 Logger.LogDebug("DeviceManager HID Open-Close Count is " + --hidOpenCloseCount);
                                 Logger.LogError("Failed to put MSP430 into DFU mode");
+                                dev = null;
                             }
                             else
                             {
@@ -518,8 +521,8 @@ namespace TelriZo
 
         /// <summary>
         /// Asks the device to enter graceful DFU, then polls GetGracefulDFU every 500 ms for up to
-        /// timeToTurnOff (10 s). It returns false on a refused command or timeout. A connect
-        /// failure still returns true.
+        /// timeToTurnOff (10 s). It returns false on a failed connect, a refused or failed command
+        /// or timeout.
         /// </summary>
         public bool GracefulDFU(Device dev) {
 
@@ -535,13 +538,13 @@ namespace TelriZo
                     if (connectTask.Exception != null)
                     {
                         // smooth recovery required
-                        // do nothing.
+                        bRet = false;
                     }
                     else
                     {
                         manager.StartGracefulDFU().ContinueWith(_task =>
                         {
-                            if (!_task.Result || _task.Exception != null)
+                            if (_task.Exception != null || !_task.Result)
                             {
                                 Logger.LogError("Failed to put device into graceful DFU mode");
                                 bRet = false;
@@ -565,7 +568,11 @@ namespace TelriZo
                                 if (!doTheDfu)
                                 {
                                     Logger.LogError("Cannot get the device in Graceful DFU mode in 10 seconds");
-                                    dfuTimer.Stop();
+                                    lock (tickerLock)
+                                    {
+                                        receivedValueToCheckDevice = false;
+                                        dfuTimer.Stop();
+                                    }
                                     bRet = false;
                                 }
 
@@ -583,8 +590,8 @@ namespace TelriZo
 		
 		/// <summary>
 		/// The timer is stopped while a tick runs so ticks don't overlap. The flag keeps only one
-		/// GetGracefulDFU query in flight. A failed query leaves the flag false, so later ticks
-		/// don't query again.
+		/// GetGracefulDFU query in flight. A failed query, or the timeout in GracefulDFU, leaves
+		/// the flag false, and the timer is not started again.
 		/// </summary>
 		private void dfuTimer_Elapsed(Object sender, System.Timers.ElapsedEventArgs e, PelneZa.Commands.AsyncDevice asyncDevice)
 		{
@@ -616,7 +623,7 @@ namespace TelriZo
 				{
                     Logger.LogInfo("Stopped dfuTimer checker for graceful DFU");
 				}
-				else
+				else if (receivedValueToCheckDevice)
 				{
                     dfuTimer.Start();
 				}

@@ -135,12 +135,14 @@ namespace TelriZo
                 beatUpdateIntegrationKey.SetValue("", protocolKeyValue);
                 beatUpdateIntegrationKey.SetValue(protocolKeyName, "");
 
-                Registry.CurrentUser.CreateSubKey(iconEntry);
+                Registry.CurrentUser.CreateSubKey(iconEntry).Close();
 
                 RegistryKey commandKey = Registry.CurrentUser.CreateSubKey(commandEntry);
                 commandKey.SetValue("", absoluteApplicationPath);
+                commandKey.Close();
                 SetStartup(true);
             }
+            beatUpdateIntegrationKey.Close();
         }
 
 
@@ -480,12 +482,18 @@ namespace TelriZo
                                 // -1 marks a failed package in the progress value, as opposed to
                                 // the 0 set after a finished flash.
                                 downloadManager.Percentage = -1;
+                                deviceAvailabilityManager.startScanning(false);
+                                deviceAvailabilityManager.IsFlashing = false;
+                                deviceAvailabilityManager_DevicesDetected(deviceAvailabilityManager.CachedDevices);
                             }
                             break;
                         default:
                             Logger.LogError(string.Format("DFU update with {0} extensions is not supported", numExtensions));
                             var failureToSend = new UpdateFailure(device, 0, UpdateFailure.FailureReason.PackageInvalid);
                             failureToSend.SendFailureCommand();
+                            deviceAvailabilityManager.startScanning(false);
+                            deviceAvailabilityManager.IsFlashing = false;
+                            deviceAvailabilityManager_DevicesDetected(deviceAvailabilityManager.CachedDevices);
                             break;
                     }
                 }
@@ -498,6 +506,9 @@ namespace TelriZo
             catch( Exception e )
             {
                 Logger.LogError("Exception in DownloadCompleted: " + e.Message);
+                deviceAvailabilityManager.startScanning(false);
+                deviceAvailabilityManager.IsFlashing = false;
+                deviceAvailabilityManager_DevicesDetected(deviceAvailabilityManager.CachedDevices);
             }
         }
 
@@ -914,12 +925,14 @@ namespace TelriZo
         public static bool AppLoadsOnStartup()
         {
             string registryEntry = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(registryEntry);
-            var currAssembly = Assembly.GetExecutingAssembly().GetName();
-            if (key.GetValue(currAssembly.Name) == null)
-                return false;
-            else
-                return true;
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(registryEntry))
+            {
+                var currAssembly = Assembly.GetExecutingAssembly().GetName();
+                if (key.GetValue(currAssembly.Name) == null)
+                    return false;
+                else
+                    return true;
+            }
         }
 
         public static void SetStartup(bool enable)
@@ -955,6 +968,8 @@ namespace TelriZo
             string registryEntry = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
             RegistryKey key = Registry.LocalMachine.OpenSubKey(registryEntry);
             var currAssembly = Assembly.GetExecutingAssembly();
+            if (key != null)
+                key.Close();
         }
 
         private void HideIcon()
@@ -993,7 +1008,7 @@ namespace TelriZo
             }
 
             // Server Clean up
-            animatedIconTimer.Elapsed += animatedIconTimer_Elapsed;
+            animatedIconTimer.Elapsed -= animatedIconTimer_Elapsed;
             deviceAvailabilityManager.DiscoveredDevices -= deviceAvailabilityManager_DevicesDetected;
             // Nulled after disposal so timer ticks that arrive later leave the icon alone.
             notifyServer.Dispose();
