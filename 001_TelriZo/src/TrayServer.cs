@@ -482,18 +482,14 @@ namespace TelriZo
                                 // -1 marks a failed package in the progress value, as opposed to
                                 // the 0 set after a finished flash.
                                 downloadManager.Percentage = -1;
-                                deviceAvailabilityManager.startScanning(false);
-                                deviceAvailabilityManager.IsFlashing = false;
-                                deviceAvailabilityManager_DevicesDetected(deviceAvailabilityManager.CachedDevices);
+                                FlashNotDone();
                             }
                             break;
                         default:
                             Logger.LogError(string.Format("DFU update with {0} extensions is not supported", numExtensions));
                             var failureToSend = new UpdateFailure(device, 0, UpdateFailure.FailureReason.PackageInvalid);
                             failureToSend.SendFailureCommand();
-                            deviceAvailabilityManager.startScanning(false);
-                            deviceAvailabilityManager.IsFlashing = false;
-                            deviceAvailabilityManager_DevicesDetected(deviceAvailabilityManager.CachedDevices);
+                            FlashNotDone();
                             break;
                     }
                 }
@@ -506,10 +502,17 @@ namespace TelriZo
             catch( Exception e )
             {
                 Logger.LogError("Exception in DownloadCompleted: " + e.Message);
-                deviceAvailabilityManager.startScanning(false);
-                deviceAvailabilityManager.IsFlashing = false;
-                deviceAvailabilityManager_DevicesDetected(deviceAvailabilityManager.CachedDevices);
+                FlashNotDone();
             }
+        }
+
+        // A flash that could not go ahead: scanning starts again, and the icon shows the devices
+        // instead of the flashing animation.
+        private void FlashNotDone()
+        {
+            deviceAvailabilityManager.startScanning(false);
+            deviceAvailabilityManager.IsFlashing = false;
+            deviceAvailabilityManager_DevicesDetected(deviceAvailabilityManager.CachedDevices);
         }
 
         private void deviceAvailabilityManager_OnDfuFinished()
