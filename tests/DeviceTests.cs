@@ -72,15 +72,6 @@ namespace TelriZo.Tests
             }
         }
 
-        // The first device of this product id that GetDevicesCommand has added.
-        internal static AsyncDevice Added(List<AsyncDevice> added, ushort pid)
-        {
-            var data = new PelneZa.BCDeviceData();
-            AsyncDevice a = null;
-            Assert.True(DevicesFile.WaitFor(() => { lock (added) return (a = added.Find(d => PelneZa.PelneZa.GetDeviceDescription(d.Handle, ref data) == 0 && data.ProductId == pid)) != null; }));
-            return a;
-        }
-
         // Devices that leave one command unanswered (stand-in field silent): a failed handshake gives
         // no device, and graceful DFU answers false when its connect or its start command fails. The
         // MSP state read from a Studio Wireless is not handed on to the device connected next.
@@ -100,7 +91,7 @@ namespace TelriZo.Tests
                     command.Execute();
                     Device Arrived(ushort pid)
                     {
-                        AsyncDevice a = Added(added, pid);
+                        AsyncDevice a = DevicesFile.Added(added, pid);
                         return new Device { DeviceHandle = a.Handle, vendorId = "10507", productId = pid.ToString(), BTPObjectd = a.BTPDevice };
                     }
                     var manager = new DeviceManager("290B");

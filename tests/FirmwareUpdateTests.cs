@@ -146,7 +146,7 @@ namespace TelriZo.Tests
                     var download = new DownloadManager((d, n) => flashed = dfu.DoSingleStageDFU(d));
                     dam.SetDownloadManager(download);
 
-                    Device go = new DeviceManager("290B").ConnectToConnectedDevice_BCD("", 0x290B, 0x0800, new Device { DeviceHandle = DeviceTests.Added(added, 0x0800).Handle, vendorId = "10507", productId = "2048" });
+                    Device go = new DeviceManager("290B").ConnectToConnectedDevice_BCD("", 0x290B, 0x0800, new Device { DeviceHandle = DevicesFile.Added(added, 0x0800).Handle, vendorId = "10507", productId = "2048" });
                     go.LatestFirmware = Dev(0, "powergo_0800_880.zip").LatestFirmware;
                     Assert.True(download.DownloadUpdate(go));
                     Assert.True(DevicesFile.WaitFor(() => flashed != null));
@@ -156,7 +156,7 @@ namespace TelriZo.Tests
                     Assert.False(dfu.DoSingleStageDFU(go));
                     Assert.Equal((UpdateFailure.FailureReason.PackageInvalid, false, false), (failure, dfu.IsFlashingBCD, dfu.DeviceExistInDfu));
 
-                    AsyncDevice gone = DeviceTests.Added(added, 0x1200);
+                    AsyncDevice gone = DevicesFile.Added(added, 0x1200);
                     devices.Write(DevicesFile.Pill, busyGo);
                     Assert.True(DevicesFile.WaitFor(() => { lock (removed) return removed.Contains(gone); }));
                     Assert.False(dfu.DoSingleStageDFU(new Device { DeviceHandle = gone.Handle, vendorId = "10507", productId = "4608", DfuFile = Path.GetTempFileName() }));

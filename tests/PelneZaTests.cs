@@ -36,6 +36,21 @@ namespace TelriZo.Tests
             for (int i = 0; i < ms / 50 && !condition(); i++) Thread.Sleep(50);
             return condition();
         }
+
+        public static uint Pid(AsyncDevice device)
+        {
+            var data = new PelneZa.BCDeviceData();
+            PelneZa.PelneZa.GetDeviceDescription(device.Handle, ref data);
+            return data.ProductId;
+        }
+
+        // The first device of this product id that GetDevicesCommand has added.
+        public static AsyncDevice Added(List<AsyncDevice> added, uint pid)
+        {
+            AsyncDevice device = null;
+            Assert.True(WaitFor(() => { lock (added) return (device = added.Find(d => Pid(d) == pid)) != null; }));
+            return device;
+        }
     }
 
     [CollectionDefinition("Devices")]
@@ -48,13 +63,6 @@ namespace TelriZo.Tests
 
         public PelneZaTests(DevicesFile devices) => this.devices = devices;
 
-        static uint Pid(AsyncDevice device)
-        {
-            var data = new PelneZa.BCDeviceData();
-            PelneZa.PelneZa.GetDeviceDescription(device.Handle, ref data);
-            return data.ProductId;
-        }
-
         [Fact]
         public void HandshakeAndCommandsReadTheDeviceAndSetItsName()
         {
@@ -63,9 +71,7 @@ namespace TelriZo.Tests
                 var added = new List<AsyncDevice>();
                 command.OnAdd += (s, d) => { lock (added) added.Add(d); };
                 command.Execute();
-                Assert.True(DevicesFile.WaitFor(() => { lock (added) return added.Any(d => Pid(d) == 0x2100); }));
-                AsyncDevice device;
-                lock (added) device = added.First(d => Pid(d) == 0x2100);
+                AsyncDevice device = DevicesFile.Added(added, 0x2100);
 
                 DeviceInfo info = device.Connect().Result;
                 Assert.Equal("XL00000001", info.SerialNo);
@@ -97,7 +103,7 @@ namespace TelriZo.Tests
             Assert.Equal(0, PelneZa.PelneZa.bc_device_mgr_get_device_list(manager, out list, ref count));
             var handles = new IntPtr[count];
             Marshal.Copy(list, handles, 0, handles.Length);
-            var device = handles.Select(h => new AsyncDevice(new PelneZa.PelneZa(h, manager, "290B", "2100"))).First(d => Pid(d) == 0x2100);
+            var device = handles.Select(h => new AsyncDevice(new PelneZa.PelneZa(h, manager, "290B", "2100"))).First(d => DevicesFile.Pid(d) == 0x2100);
             Assert.NotNull(device.Connect().Result);
 
             Assert.Equal(1, device.BTPDevice.Disconnect());
@@ -114,9 +120,7 @@ namespace TelriZo.Tests
                 command.OnAdd += (s, d) => { lock (added) added.Add(d); };
                 command.OnRemove += (s, d) => { lock (removed) removed.Add(d); };
                 command.Execute();
-                Assert.True(DevicesFile.WaitFor(() => { lock (added) return added.Any(d => Pid(d) == 0x2100); }));
-                AsyncDevice pillXL;
-                lock (added) pillXL = added.First(d => Pid(d) == 0x2100);
+                AsyncDevice pillXL = DevicesFile.Added(added, 0x2100);
                 try
                 {
                     devices.Write(DevicesFile.Pill, DevicesFile.PowerGo, DevicesFile.DfuMode);
@@ -128,7 +132,7 @@ namespace TelriZo.Tests
                     devices.Write(DevicesFile.All);
                 }
                 // Plugged in again it arrives with a new handle.
-                Assert.True(DevicesFile.WaitFor(() => { lock (added) return added.Any(d => d != pillXL && Pid(d) == 0x2100); }));
+                Assert.True(DevicesFile.WaitFor(() => { lock (added) return added.Any(d => d != pillXL && DevicesFile.Pid(d) == 0x2100); }));
             }
         }
     }
