@@ -7,7 +7,7 @@ set -e
 cd "$(dirname "$0")"
 root=$PWD
 dotnet build TelriZo.sln -nologo -v q >/dev/null
-out=$root/001_TelriZo/bin/Debug/net48
+out=$root/TelriZo/bin/Debug/net48
 port=${ZENTATRO_PORT:-51600}
 export TELRIZO_DEVICES=${TELRIZO_DEVICES:-$root/stubs/devices.txt}
 # Windows always has the Run key that TrayServer.SetStartup opens; Mono's registry gets it here.
