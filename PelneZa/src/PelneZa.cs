@@ -529,7 +529,7 @@ namespace PelneZa {
         /// Runs F on a new thread and waits up to Timeout ms. On timeout the thread is aborted and
         /// default(T) is returned with Completed set to false.
         /// </summary>
-        public static T Limex<T>(Func<T> F, int Timeout, out bool Completed) {
+        public static T RunWithTimeout<T>(Func<T> F, int Timeout, out bool Completed) {
             T result = default(T);
             Thread thread = new Thread(() => result = F());
             thread.Start();

@@ -18,9 +18,9 @@ namespace TelriZo
 
     public class ThreadSafety
     {
-        public T Limex<T>(Func<T> F, int Timeout, out bool Completed)
+        public T RunWithTimeout<T>(Func<T> F, int Timeout, out bool Completed)
         {
-            return PelneZa.PelneZa.Limex(F, Timeout, out Completed);
+            return PelneZa.PelneZa.RunWithTimeout(F, Timeout, out Completed);
         }
     }
 }

@@ -440,7 +440,7 @@ namespace TelriZo
                 ThreadSafety tt = new ThreadSafety();
                 // Runs the flash with the DFU_TIMEOUT limit. didFlashThreadExecute false means it
                 // did not finish in time.
-                flashedSuccesfully = tt.Limex<bool>(() => FlashBootedDevice(file, device), DFU_TIMEOUT, out didFlashThreadExecute);
+                flashedSuccesfully = tt.RunWithTimeout<bool>(() => FlashBootedDevice(file, device), DFU_TIMEOUT, out didFlashThreadExecute);
                 if (!didFlashThreadExecute)
                 {
                     // DFU Failed Due to Time out of DFU
@@ -568,7 +568,7 @@ namespace TelriZo
                 ThreadSafety tt = new ThreadSafety();
                 if (bt)
                 {
-                    flashedSuccesfully = tt.Limex<bool>(() => FlashBootedDevice(file, device), DFU_TIMEOUT, out didFlashThreadExecute);
+                    flashedSuccesfully = tt.RunWithTimeout<bool>(() => FlashBootedDevice(file, device), DFU_TIMEOUT, out didFlashThreadExecute);
                 }
                 // bt is always true when this point is reached, so didFlashThreadExecute reflects
                 // the timed run.

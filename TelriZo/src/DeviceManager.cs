@@ -467,7 +467,7 @@ namespace TelriZo
 
 		/// <summary>
 		/// Busy-waits while con is false. con is a by-value copy, so a later change to doTheDfu
-		/// doesn't end the loop. Only the thread abort in Limex does.
+		/// doesn't end the loop. Only the thread abort in RunWithTimeout does.
 		/// </summary>
 		private int IdleFunction(bool con)
 		{
@@ -489,7 +489,7 @@ namespace TelriZo
         /// Runs F on a background thread and waits up to Timeout ms. If F doesn't finish in time
         /// the thread is aborted and default(T) comes back with completed false.
         /// </summary>
-        private T Limex<T>(Func<T> F, int Timeout, out bool completed)
+        private T RunWithTimeout<T>(Func<T> F, int Timeout, out bool completed)
         {
             T r;
             r = default(T);
@@ -512,7 +512,7 @@ namespace TelriZo
             }
             catch (Exception e)
             {
-                Logger.LogError("Exception in Limex: " + e.Message);
+                Logger.LogError("Exception in RunWithTimeout: " + e.Message);
                 completed = false;
             }
             return r;
@@ -561,10 +561,10 @@ namespace TelriZo
                                 dfuTimer.Start();
                                 bool ret;
                                 doTheDfu = false;
-                                int func = Limex<int>(() => IdleFunction(doTheDfu), timeToTurnOff, out ret);
+                                RunWithTimeout<int>(() => IdleFunction(doTheDfu), timeToTurnOff, out ret);
                                 
                                 // The result comes from doTheDfu, which the timer set, not from
-                                // the Limex return value.
+                                // the RunWithTimeout return value.
                                 if (!doTheDfu)
                                 {
                                     Logger.LogError("Cannot get the device in Graceful DFU mode in 10 seconds");
