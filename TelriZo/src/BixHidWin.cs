@@ -573,13 +573,13 @@ namespace TelriZo
             for (var i = 0; i < ACTIVE_UPDATE_SESSION_MAX_RETRIES; i++)
             {
                 Byte activeSession = this.GetActiveUpdateSession();
-                if (activeSession == 1 || activeSession == 2)
+                if (activeSession == (byte)BCD_FWUP_TRANSPORT_e.BCD_FWUP_TRANSPORT_IAP || activeSession == (byte)BCD_FWUP_TRANSPORT_e.BCD_FWUP_TRANSPORT_SPP)
                 {
                     Logger.LogError(string.Format("*** Transfer in progress over another transport {0} ***", activeSession));
                     success = false;
                     break;
                 }
-                else if (activeSession == 0 || activeSession == 3)
+                else if (activeSession == (byte)BCD_FWUP_TRANSPORT_e.BCD_FWUP_TRANSPORT_UNKNOWN || activeSession == (byte)BCD_FWUP_TRANSPORT_e.BCD_FWUP_TRANSPORT_USB)
                 {
                     Logger.LogInfo(string.Format("*** Good active session value {0} ***", activeSession));
                     success = true;
@@ -658,7 +658,7 @@ namespace TelriZo
             {
                 Logger.LogDebug(string.Format("error {0} caught by Updater during firmware update", value));
                 // A percentage of -1 tells both managers that the update failed.
-                dfuManager.Percentage = -1;
+                dfuManager.Percentage = DFUManager.DFU_FAILURE_PERCENTAGE;
                 dlManager.Percentage = -1;
             }
             else if (notif == notification_e.NOTIF_BCD_RESET)

@@ -135,8 +135,7 @@ namespace TelriZo
         {
             // True for any PID that is not a multiple of 16, e.g. 0x0A41 gives true and 0x0A40
             // gives false.
-            bool isDFU = System.Convert.ToBoolean(pid % 16);
-            return isDFU;
+            return System.Convert.ToBoolean(pid % 16);
         }
 
         /// <summary>
@@ -209,7 +208,6 @@ namespace TelriZo
         /// <param name="devAvMng">DevAvailMang that DFUManager must work with</param>
         public DFUManager(DeviceAvailabilityManager devAvMng)
         {
-            string thr = System.Threading.Thread.CurrentThread.Name;
             this.devAvailMang = devAvMng;
             // Every HID arrival is checked against existingDevice, and that is how a finished
             // flash is detected.
@@ -357,7 +355,7 @@ namespace TelriZo
             // owns a lot of methodst thta could be harmful in multithreaded enviroment
             lock (devAvailMang)
             {
-                bool didFlashContainConnectivityData = false;
+                bool flashedSuccessfully = false;
                 // Returns false without any reporting when the file is missing or the device is
                 // null.
                 if (NetSafe.FileExists(fileName))
@@ -390,13 +388,13 @@ namespace TelriZo
                         // and download.zip mechanism
                         if (device.InDFU)
                         {
-                            didFlashContainConnectivityData = ForceDFUFlash(fileName, device);
+                            flashedSuccessfully = ForceDFUFlash(fileName, device);
                         }
                         // if the device is not in DFU mode, we start downloads, where system is only told
                         // to send us data when update is approved, before that we always do a status update
                         else
                         {
-                            didFlashContainConnectivityData = DFUFlash(fileName, device);
+                            flashedSuccessfully = DFUFlash(fileName, device);
                         }
 
                         // delete DFU in progress registry key
@@ -420,7 +418,7 @@ namespace TelriZo
                 {
                     Logger.LogError("FlashDevice: DFU file does not exist");
                 }
-                return didFlashContainConnectivityData;
+                return flashedSuccessfully;
             }
         }
 
@@ -435,13 +433,13 @@ namespace TelriZo
             lock (this.singleDFULock)
             {
                 bool flashedSuccesfully;
-                bool didFlashThreadExecute = false;
+                bool flashCompletedInTime = false;
 
                 ThreadSafety tt = new ThreadSafety();
-                // Runs the flash with the DFU_TIMEOUT limit. didFlashThreadExecute false means it
+                // Runs the flash with the DFU_TIMEOUT limit. flashCompletedInTime false means it
                 // did not finish in time.
-                flashedSuccesfully = tt.RunWithTimeout<bool>(() => FlashBootedDevice(file, device), DFU_TIMEOUT, out didFlashThreadExecute);
-                if (!didFlashThreadExecute)
+                flashedSuccesfully = tt.RunWithTimeout<bool>(() => FlashBootedDevice(file, device), DFU_TIMEOUT, out flashCompletedInTime);
+                if (!flashCompletedInTime)
                 {
                     // DFU Failed Due to Time out of DFU
                     SetPercentageProgress(DFU_FAILURE_PERCENTAGE);
@@ -564,15 +562,15 @@ namespace TelriZo
 
                 // asynchronos function call so that we can detemine if flashbootedDevice is called
                 deviceNameRestorer.Add(device);
-                bool didFlashThreadExecute = false;
+                bool flashCompletedInTime = false;
                 ThreadSafety tt = new ThreadSafety();
                 if (bt)
                 {
-                    flashedSuccesfully = tt.RunWithTimeout<bool>(() => FlashBootedDevice(file, device), DFU_TIMEOUT, out didFlashThreadExecute);
+                    flashedSuccesfully = tt.RunWithTimeout<bool>(() => FlashBootedDevice(file, device), DFU_TIMEOUT, out flashCompletedInTime);
                 }
-                // bt is always true when this point is reached, so didFlashThreadExecute reflects
+                // bt is always true when this point is reached, so flashCompletedInTime reflects
                 // the timed run.
-                if (!didFlashThreadExecute)
+                if (!flashCompletedInTime)
                 {
                     // DFU Failed Due to Time out of DFU
                     SetPercentageProgress(DFU_FAILURE_PERCENTAGE);
@@ -735,7 +733,7 @@ namespace TelriZo
                     break;
                 case PelneZa.DFUEvent.Downloading:
 
-                    if (((int)percentageProgress - percentageComplete) != 0)
+                    if ((percentageProgress - percentageComplete) != 0)
                     {
                         Logger.LogDebug("DfuEvent is downloading: " + percentageComplete.ToString("0") + "% complete");
                     }

@@ -26,7 +26,6 @@ namespace TelriZo
             }
 			
 			int err = 0;
-			bool ret = false;
 			
 			if (fileName == null)
 			{

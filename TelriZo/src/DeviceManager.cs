@@ -187,14 +187,14 @@ namespace TelriZo
                         byte actSess = device.BCDObjectd.GetActiveUpdateSession();
                         // Session values 1 and 2 mark a transfer on another transport. Values 0
                         // and 3 clear the flag, and any other value leaves isUpating as it was.
-                        if (actSess == 1
-                            || actSess == 2)
+                        if (actSess == (byte)BixHidWin.BCD_FWUP_TRANSPORT_e.BCD_FWUP_TRANSPORT_IAP
+                            || actSess == (byte)BixHidWin.BCD_FWUP_TRANSPORT_e.BCD_FWUP_TRANSPORT_SPP)
                         {
                             Logger.LogInfo(string.Format("*** Transfer in progress over another transport {0} ***", actSess));
                             device.isUpating = true;
                         }
-                        else if (actSess == 0
-                            || actSess == 3)
+                        else if (actSess == (byte)BixHidWin.BCD_FWUP_TRANSPORT_e.BCD_FWUP_TRANSPORT_UNKNOWN
+                            || actSess == (byte)BixHidWin.BCD_FWUP_TRANSPORT_e.BCD_FWUP_TRANSPORT_USB)
                         {
                             Logger.LogInfo(string.Format("*** Good active session value {0} ***", actSess));
                             device.isUpating = false;
