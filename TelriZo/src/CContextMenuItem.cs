@@ -17,7 +17,7 @@ namespace TelriZo.Common
             label.Dock = DockStyle.Fill;
             label.TextAlign = ContentAlignment.MiddleLeft;
             label.Padding = new Padding(10, 0, 0, 0);
-            label.Font = new Font(WinformCustomForm.FontFamilies[0], 11);
+            label.Font = new Font(WinformCustomForm.FontFamilies[(int)EFamily.regularFont], 11);
             label.Text = text;
             label.Click += (s, e) => OnClick(e);
             label.MouseEnter += (s, e) => BackColor = Color.FromArgb(205, 201, 201);

@@ -35,10 +35,9 @@ namespace TelriZo
                 // The connection table is read again for each port, so each check sees the current
                 // state.
                 IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
-                TcpConnectionInformation[] activeTcpConnections = ipGlobalProperties.GetActiveTcpConnections();
-                foreach (TcpConnectionInformation tcpipi in activeTcpConnections)
+                foreach (TcpConnectionInformation connection in ipGlobalProperties.GetActiveTcpConnections())
                 {
-                    if (tcpipi.LocalEndPoint.Port == port)
+                    if (connection.LocalEndPoint.Port == port)
                     {
                         isPortAvailable = false;
                         break;

@@ -58,14 +58,14 @@ namespace TelriZo
 
         private void InitFonts()
         {
-            ftDeviceName = new Font(WinformCustomForm.FontFamilies[1], 20);
-            ftDevType = new Font(WinformCustomForm.FontFamilies[0], 9, FontStyle.Bold);
+            ftDeviceName = new Font(WinformCustomForm.FontFamilies[(int)EFamily.TitleFont], 20);
+            ftDevType = new Font(WinformCustomForm.FontFamilies[(int)EFamily.regularFont], 9, FontStyle.Bold);
             // ftBattery, ftSoftware and ftBatteryText are the same Font object as ftDevType, so
             // disposing any of them disposes all four.
             ftBattery = ftDevType;
             ftSoftware = ftDevType;
             ftBatteryText = ftDevType;
-            ftUpdate = new Font(WinformCustomForm.FontFamilies[0], 11, FontStyle.Bold);
+            ftUpdate = new Font(WinformCustomForm.FontFamilies[(int)EFamily.regularFont], 11, FontStyle.Bold);
 
             blackBrush = new SolidBrush(Color.Black);
             redBrush = new SolidBrush(Color.Red);

@@ -79,11 +79,8 @@ namespace TelriZo
             var parts = deviceID.Split("\\".ToCharArray());
             if (parts.Length >= 3)
             {
-                var t1 = parts[0];
-                var t2 = parts[1];
-                var t3 = parts[2];
                 var regpath =
-                    "SYSTEM\\CurrentControlSet\\Enum\\" + t1 + "\\" + t2 + "\\" + t3;
+                    "SYSTEM\\CurrentControlSet\\Enum\\" + parts[0] + "\\" + parts[1] + "\\" + parts[2];
                 using (var key =
                     Registry.LocalMachine.OpenSubKey(regpath))
                 {

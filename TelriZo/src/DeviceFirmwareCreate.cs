@@ -9,7 +9,6 @@ namespace TelriZo
     {
         private Device device;
         private ZentatroHttpPost zentatroHttpPost;
-        private SystemInformationAnalys systemInfoAnalys;
         private int elapsedTime;
 
         public DeviceFirmwareCreate(ZentatroHttpPost httpPost, Device dev, int elapsed)
@@ -25,8 +24,7 @@ namespace TelriZo
             // SystemInfoJsonFormat must return bare members without braces, since this code
             // supplies the braces and the following comma.
             string jsonArgs = "{ ";
-            systemInfoAnalys = new SystemInformationAnalys();
-            jsonArgs += systemInfoAnalys.SystemInfoJsonFormat();
+            jsonArgs += new SystemInformationAnalys().SystemInfoJsonFormat();
             // Runs outside the try, so a null LatestFirmware throws to the caller. dfu_recovery is
             // sent as the text "1" or "0".
             jsonArgs += ", \"token_device\": \"" + device.GetToken() + "\", \"device_serial\": \"" +

@@ -37,7 +37,7 @@ namespace TelriZo
         /// </summary>
         private bool IsRequired(Device device)
         {
-            bool isSupported = false;
+            bool isRequired = false;
             try
             {
                 switch (Convert.ToUInt16(device.productId))
@@ -47,7 +47,7 @@ namespace TelriZo
                     case 0x1200:    // KJ1
                         Version current = new Version(device.firmwareVersion);
                         Version latest = new Version(device.LatestFirmware.VersionString());
-                        isSupported = (current.Major == 1 && latest.Major >= 2);
+                        isRequired = (current.Major == 1 && latest.Major >= 2);
                         break;
 
                     default:
@@ -56,10 +56,10 @@ namespace TelriZo
             }
             catch (Exception ex)
             {
-                Logger.LogError("Exception in DeviceNameRestorer.IsSupported: " + ex.Message);
+                Logger.LogError("Exception in DeviceNameRestorer.IsRequired: " + ex.Message);
             }
 
-            return isSupported;
+            return isRequired;
         }
 
         public void Add(Device device)
@@ -105,9 +105,8 @@ namespace TelriZo
             // Get the token associated with this device
             Device device = new Device();
             device.deviceSerial = serial;
-            string token = device.GetToken();
 
-            RenameDeviceAPI.Report(success, newName, serial, token, true);
+            RenameDeviceAPI.Report(success, newName, serial, device.GetToken(), true);
         }
     }
 }

@@ -82,7 +82,7 @@ namespace TelriZo
             }
 
             device.DfuFile = file;
-            uint numExtensions = 1;
+            uint numExtensions = (uint)DFUFileExtension.SINGLE;
             if (!bcd)
             {
                 ushort[] moduleTypes;
@@ -125,7 +125,7 @@ namespace TelriZo
                         bin.ReadBytes(4 + 32);
                         moduleTypes[i] = (ushort)(bin.ReadUInt32() & ModuleTypeCheck.MODULE_TYPE_MASK);
                         uint oddOrEven = bin.ReadUInt32();
-                        bin.BaseStream.Seek(oddOrEven != 0 ? payloadLength - 1 : payloadLength, SeekOrigin.Current);
+                        bin.BaseStream.Seek(oddOrEven != TwoStageDFUWrapper.TwoStageDFUFileExtractor.EXTENSION_EVEN ? payloadLength - 1 : payloadLength, SeekOrigin.Current);
                     }
                     return count;
                 }

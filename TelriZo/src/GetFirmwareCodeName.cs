@@ -27,8 +27,7 @@ namespace TelriZo
             Logger.LogDebug("In Checkcodename before sending the request");
 
             string request = @"{ ";
-            SystemInformationAnalys sys = new SystemInformationAnalys();
-            request += sys.SystemInfoJsonFormat();
+            request += new SystemInformationAnalys().SystemInfoJsonFormat();
             request += ", \"product_id\": \"" + device.productId + "\", \"firmware_version\": \"" + device.firmwareVersion + "\" }";
             JObject result = new JObject();
 
@@ -57,9 +56,7 @@ namespace TelriZo
         {
             Logger.LogDebug("In FirmwareAvailable() function, before CheckFirmware() function");
 
-            JObject resultObj = CheckCodename();
-
-            return CodenameCheckForResponse(resultObj);
+            return CodenameCheckForResponse(CheckCodename());
         }
 
         /// <summary>

@@ -20,20 +20,17 @@ namespace TelriZo
          }
          public Firmware DownloadTheFirmwareData()
          {
-             JObject jsonObj = null;
              try
              {
                  string request = @"{ ";
 
-                 SystemInformationAnalys sys = new SystemInformationAnalys();
-                 request += sys.SystemInfoJsonFormat();
+                 request += new SystemInformationAnalys().SystemInfoJsonFormat();
                  request += ", \"token_app\": \"" + UniqueId.AppToken() +  "\" }";
 
                  /* Pass in the data you want to post to the webservice, as a string, using JSON serialization here.
                     * The constructor automatically handles reading in the config file.*/
                
-                 jsonObj = zentatroHttpPost.GetResponseJSON(HttpRequestType.LatestFirmware, request, device.GetHIDProductId(), ZentatroContentType.JsonFormat);
-                 firmware = GetResponse(jsonObj);
+                 firmware = GetResponse(zentatroHttpPost.GetResponseJSON(HttpRequestType.LatestFirmware, request, device.GetHIDProductId(), ZentatroContentType.JsonFormat));
              }
              catch (Exception ex)
              {

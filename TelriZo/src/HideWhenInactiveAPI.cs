@@ -21,8 +21,7 @@ namespace TelriZo
             Logger.LogInfo("HideWhenInactiveIcon clicked with value: " + value.ToString());
             string request = @"{ ";
 
-            SystemInformationAnalys sys = new SystemInformationAnalys();
-            request += sys.SystemInfoJsonFormat();
+            request += new SystemInformationAnalys().SystemInfoJsonFormat();
             request += ", \"hide\": \"" + value.ToString() + "\"}";
 
             try
