@@ -73,7 +73,7 @@ namespace TelriZo
             isFlashing = false;
             hidQueue = new List<Device>();
             dfuQueue = new List<Device>();
-            scanner = new DeviceScannerImpl(vid.ToString());
+            scanner = new DeviceScannerImpl(vid);
         }
 
         /// <summary>
@@ -287,7 +287,7 @@ namespace TelriZo
 
                 // A Percentage of -1 during a BCD flash marks a failed download. The recovery
                 // image is fetched again for the first current device.
-                if (internalDfuManager.IsFlashingBCD && internalDfuManager.Percentage == -1)
+                if (internalDfuManager.IsFlashingBCD && internalDfuManager.Percentage == DFUManager.DFU_FAILURE_PERCENTAGE)
                 {
                     Device currDevice = currentDevices.ElementAtOrDefault(0);
 
@@ -324,16 +324,12 @@ namespace TelriZo
 
         public Device CallBTPCommand(string devicePath, UInt16 vid, UInt16 pid, Device actDevice)
         {
-            Device dev = null;
             Logger.LogInfo("*Before lock in RetryBTPCommand*");
             // All scanner calls lock the scanner, which serialises device commands across threads.
             lock (scanner)
             {
-                dev = ((DeviceScannerImpl)scanner).detectCurrentConnectedDevices(devicePath, vid, pid, actDevice);
-                if (dev != null)
-                    return dev;
+                return ((DeviceScannerImpl)scanner).detectCurrentConnectedDevices(devicePath, vid, pid, actDevice);
             }
-            return dev;
         }
 
         public void DisconnectBCDdevice(Device dev)
@@ -467,7 +463,6 @@ namespace TelriZo
             lock (this)
             {
                 Device dev = FindDeviceFromSerial(serial);
-                Device previousDev = dev; // backup copy in case of failure
 
                 if (dev != null)
                 {
@@ -509,20 +504,19 @@ namespace TelriZo
                 return;
             }
 
-            List<string> deviceList = new List<string>();
-            deviceList = FindDFUs();
+            List<string> dfuPids = FindDFUs();
 
-            if (deviceList.Count > 0)
+            if (dfuPids.Count > 0)
             {
                 Device dev;
 
                 Logger.LogInfo("HandleConnectedDFUDevices(): there is a DFU device");
 
-                uint dfuDeviceHandle;
-                // The serial query returns hex strings. If parsing fails, handle 0 is passed to
+                uint dfuProductId;
+                // The serial query returns hex strings. If parsing fails, product ID 0 is passed to
                 // GetDevice.
-                uint.TryParse(deviceList[0], System.Globalization.NumberStyles.HexNumber, null, out dfuDeviceHandle);
-                IntPtr deviceHandle = PelneZa.PelneZa.GetDevice(dfuDeviceHandle);
+                uint.TryParse(dfuPids[0], System.Globalization.NumberStyles.HexNumber, null, out dfuProductId);
+                IntPtr deviceHandle = PelneZa.PelneZa.GetDevice(dfuProductId);
 
                 PelneZa.BCDeviceData btpDevData = new PelneZa.BCDeviceData();
                 if (PelneZa.PelneZa.GetDeviceDescription(deviceHandle, ref btpDevData) != 0)
@@ -621,9 +615,6 @@ namespace TelriZo
                     if (DFUManager.IsDFUPID(btpDevData.ProductId))
                         continue;
 
-                    uint vid = btpDevData.VendorId;
-                    uint pid = btpDevData.ProductId;
-
                     Device dev = new Device();
                     dev.productId = btpDevData.ProductId.ToString();
                     dev.vendorId = btpDevData.VendorId.ToString();
@@ -644,13 +635,12 @@ namespace TelriZo
         private List<String> FindDFUs()
         {
 
-            List<String> serialPIDs = new List<String>();
             List<String> dfuPIDs = new List<String>();
             QuerySerialPort querySerialPort = new QuerySerialPort();
             // Filters serial devices by this vendor ID string; only those with a recovery PID are
             // kept.
             querySerialPort.GetSerialDeviceInfo("290B");
-            serialPIDs = querySerialPort.DevicePIDs; 
+            List<String> serialPIDs = querySerialPort.DevicePIDs;
 
             foreach (String PID in serialPIDs)
             {
@@ -837,7 +827,7 @@ namespace TelriZo
                 Device dev = CallBTPCommand(devicePath, vid, pid, actDevice);
                 RefreshCachedDevices(dev, vid, pid);
                 // A percentComplete of -1 suppresses the found-device event.
-                if (dev != null && percentComplete != -1)
+                if (dev != null && percentComplete != DFUManager.DFU_FAILURE_PERCENTAGE)
                     if (onFoundHidDevice != null)
                         onFoundHidDevice(dev);
                 // A null handshake result right after a DFU ends the DFU with HandshakeFailed.
@@ -871,17 +861,12 @@ namespace TelriZo
 
                 Logger.LogInfo("Device is registered, waiting to get the firmware from API");
                 ZentatroHttpPostImpl httpPost = new ZentatroHttpPostImpl();
-                ZentatroDeviceFirmwareCheck entDev = new ZentatroDeviceFirmwareCheck(httpPost, device);
+                ZentatroDeviceFirmwareCheck firmwareCheck = new ZentatroDeviceFirmwareCheck(httpPost, device);
 
                 Firmware firmwareVar = null;
-                if (entDev.FirmwareAvailable())
+                if (firmwareCheck.FirmwareAvailable())
                 {
-                    string firmwareVersion;
-                    firmwareVersion = entDev.GetFirmware().VersionMajor + "." +
-                                      entDev.GetFirmware().VersionMinor + "." +
-                                      entDev.GetFirmware().VersionRevision;
-
-                    firmwareVar = entDev.GetFirmware();
+                    firmwareVar = firmwareCheck.GetFirmware();
                     device.latestFirmwareId = firmwareVar.ID;
                     device.LatestFirmware = firmwareVar;
                 }
@@ -1021,7 +1006,6 @@ namespace TelriZo
                     privDev.isUpdating = dev.isUpating;
 
                     packDev.device = privDev;
-                    json.devices[i] = new PackDevicePrivate();
                     json.devices[i] = packDev;
                     i++;
                 }

@@ -397,7 +397,6 @@ namespace TelriZo
             // Adjust for localization
             Thread.CurrentThread.CurrentUICulture = new CultureInfo(cultureString);
 
-            string ThreadName = Thread.CurrentThread.Name;
             Logger.LogInfo("Going to flash to DFU mode");
 
             try
@@ -408,8 +407,6 @@ namespace TelriZo
                 StartIconAnimationMode();
                 deviceAvailabilityManager.IsFlashing = true;
 
-                Device d = device;
-
                 if (device.InDFU)
                 {
                     Logger.LogInfo("DownloadCompleted, trying to force flash");
@@ -419,7 +416,7 @@ namespace TelriZo
                     Logger.LogInfo("DownloadCompleted, trying to flash");
                     // A device that is not yet in DFU is recorded as the one being put into DFU
                     // before flashing starts.
-                    deviceAvailabilityManager.DeviceInDfu = d;
+                    deviceAvailabilityManager.DeviceInDfu = device;
                 }
 
                 bool flashDone = false;
@@ -430,8 +427,8 @@ namespace TelriZo
                 {
                     switch (numExtensions)
                     {
-                        case 1:
-                            if (!dfuManager.DoSingleStageDFU(d))
+                        case (uint)DFUFileExtension.SINGLE:
+                            if (!dfuManager.DoSingleStageDFU(device))
                             {
                                 Logger.LogError("DoSingleStageDFU failed to flash");
                             }
@@ -450,15 +447,15 @@ namespace TelriZo
                                 deviceAvailabilityManager.IsFlashing = false;
                             }
                             break;
-                        case 2:
-                            if (dfuManager.IsValidTwoStagePackage(d.DfuFile))
+                        case (uint)DFUFileExtension.DOUBLE:
+                            if (dfuManager.IsValidTwoStagePackage(device.DfuFile))
                             {
                                 if (device.IsADK3())
                                 {
                                     // For ADK3 devices the DFU flag is taken from the PID check
                                     // rather than from the state the device arrived with.
-                                    d.InDFU = device.IsDFUPID6();
-                                    if (!dfuManager.DoTwoStageDFUAppOnly(d))
+                                    device.InDFU = device.IsDFUPID6();
+                                    if (!dfuManager.DoTwoStageDFUAppOnly(device))
                                     {
                                         Logger.LogError("DoTwoStageDFUAppOnly failed to flash");
                                     }
@@ -468,7 +465,7 @@ namespace TelriZo
                                 {
                                     // flashDone stays false on this path, so nothing here restarts
                                     // scanning or clears IsFlashing after part one.
-                                    if (!dfuManager.DoTwoStageDFUPartOne(d))
+                                    if (!dfuManager.DoTwoStageDFUPartOne(device))
                                     {
                                         Logger.LogError("DoTwoStageDFUPartOne failed to flash");
                                     }
@@ -534,11 +531,11 @@ namespace TelriZo
 
         private void dfuManager_OnDeviceBackAlive(Device device)
         {
-            deviceAvailabilityManager_DeviceFlashDone(device);
+            DeviceFlashDone(device);
         }
 
         // the device ready to be used after flashing
-        private void deviceAvailabilityManager_DeviceFlashDone(Device dev)
+        private void DeviceFlashDone(Device dev)
         {
             lock (this)
             {
@@ -582,11 +579,11 @@ namespace TelriZo
                 if (dev.deviceSerial != null && dev.LatestFirmware != null)
                 {
                     Logger.LogInfo("Sending new device info to the server");
-                    ZentatroHttpPostImpl httpServer = new ZentatroHttpPostImpl();
+                    ZentatroHttpPostImpl httpPost = new ZentatroHttpPostImpl();
                     
                     // The reported time is flash time plus download time.
-                    DeviceFirmwareCreate deviceFirmwareQueryJSON = new DeviceFirmwareCreate(httpServer, dev, dfuManager.ElapsedTime + downloadManager.DownloadTime);
-                    deviceFirmwareQueryJSON.RegisterNewFirmware();
+                    DeviceFirmwareCreate deviceFirmwareCreate = new DeviceFirmwareCreate(httpPost, dev, dfuManager.ElapsedTime + downloadManager.DownloadTime);
+                    deviceFirmwareCreate.RegisterNewFirmware();
                     Logger.LogDebug("Sending new device info to the server DONE");
                 }
             }
