@@ -36,7 +36,7 @@ namespace PelneZa {
 
     public class PelneZa {
         /// <summary>
-        /// Result codes for receiving data; these values are not referenced in the code shown here.
+        /// Result codes for receiving data; not used.
         /// </summary>
         private enum ReceiveDataResult {
             NoData = -1,
@@ -115,9 +115,9 @@ namespace PelneZa {
         /// The vid and pid strings are parsed as hex without a prefix, so "0A12" works and "0x0A12"
         /// does not; if parsing fails the ID is left at 0 and no error is raised.
         /// </summary>
-        public PelneZa(IntPtr bcDeviceHandle, IntPtr contextPtr, string vid, string pid, object userContext = null) {
+        public PelneZa(IntPtr bcDeviceHandle, IntPtr deviceManagerContext, string vid, string pid, object userContext = null) {
             deviceHandle = bcDeviceHandle;
-            deviceManagerContextPtr = contextPtr;
+            deviceManagerContextPtr = deviceManagerContext;
             UInt16.TryParse(pid, System.Globalization.NumberStyles.AllowHexSpecifier, null, out productID);
             UInt16.TryParse(vid, System.Globalization.NumberStyles.AllowHexSpecifier, null, out vendorID);
             // The object starts out disconnected; only a successful Connect clears this flag.
@@ -267,7 +267,7 @@ namespace PelneZa {
             try {
                 // The GCHandle is never freed, so the callback delegate stays rooted for the life
                 // of the process and native code can keep calling it.
-                GCHandle hidCallback = GCHandle.Alloc(cb);
+                GCHandle callbackHandle = GCHandle.Alloc(cb);
                 ret = bc_device_hid_open(deviceHandle, cb, IntPtr.Zero);
             }
             catch (AccessViolationException aex) {
@@ -384,17 +384,14 @@ namespace PelneZa {
         }
 
         public void StartPrepareGracefulDFU() {
-            byte[] da = null;
-            BTPSendCommand(BTPCommand.BTP_FEATURE_SET_PREP_DFU_START, da, 0);
+            BTPSendCommand(BTPCommand.BTP_FEATURE_SET_PREP_DFU_START, null, 0);
         }
         public void GetGracefulDFUState() {
-            byte[] da = null;
-            BTPSendCommand(BTPCommand.BTP_FEATURE_GET_PREP_DFU_STATE, da, 0);
+            BTPSendCommand(BTPCommand.BTP_FEATURE_GET_PREP_DFU_STATE, null, 0);
         }
 
         public byte GetFWVersion() {
-            byte[] da = null;
-            return BTPSendCommand(BTPCommand.BTP_FEATURE_GET_FW_VERSION, da, 0);
+            return BTPSendCommand(BTPCommand.BTP_FEATURE_GET_FW_VERSION, null, 0);
         }
 
         public void Start(pReadyToSend ready, pClientAction client) {
@@ -404,16 +401,15 @@ namespace PelneZa {
         }
 
         public void GetDeviceName() {
-            byte[] da = null;
             Logging.LoggingCallback("Right before btp_send_command GetDeviceName()");
-            BTPSendCommand(BTPCommand.BTP_FEATURE_GET_DEV_NAME, da, 0);
+            BTPSendCommand(BTPCommand.BTP_FEATURE_GET_DEV_NAME, null, 0);
             Logging.LoggingCallback("Right after btp_send_command GetDeviceName()");
         }
 
         public void SetDeviceName(string name) {
             // One byte longer than the UTF-8 encoding, and the last byte keeps its zero value. For
             // example, "Abc" becomes 4 bytes: the three letters followed by a trailing 0.
-            byte[] da = new byte[(ushort)((UTF8Encoding)Encoding.UTF8).GetByteCount(name) + 1];
+            byte[] da = new byte[(ushort)Encoding.UTF8.GetByteCount(name) + 1];
             new UTF8Encoding().GetBytes(name, 0, name.Length, da, 0);
             BTPSendCommand(BTPCommand.BTP_FEATURE_SET_DEV_NAME, da, (uint)da.Length);
         }
@@ -431,7 +427,7 @@ namespace PelneZa {
         public bool InitBTP(byte sessionID = 0) {
             sessionId = sessionID;
             GCHandle readyHandle = GCHandle.Alloc(readyCallback);
-            GCHandle clientAction = GCHandle.Alloc(actionCallback);
+            GCHandle actionHandle = GCHandle.Alloc(actionCallback);
             // The engine signals success with 1; any other value means it was not initialised.
             if (btp_init_engine(ref contextPtr, readyCallback, actionCallback, 0, (IntPtr)sessionID) != 1) {
                 return false;
@@ -443,11 +439,10 @@ namespace PelneZa {
         public bool Connect(Action<byte[], int, ushort, byte, byte, object> callback) {
             receiveDataCallback = callback;
 
-            byte[] da = null;
             Logging.LoggingCallback("Right before btp_send_command Connect()");
             // Connect fails when the send does not return 1 or when ready_to_send reported a
             // failed HID report during the handshake.
-            if (BTPSendCommand(BTPCommand.BTP_FEATURE_START_HANDSHAKE, da, 0) != 1 || unsuccessfulPacketSend) {
+            if (BTPSendCommand(BTPCommand.BTP_FEATURE_START_HANDSHAKE, null, 0) != 1 || unsuccessfulPacketSend) {
                 return false;
             }
             disconnect = false;
@@ -459,9 +454,8 @@ namespace PelneZa {
             // The flag is set before the command is sent, so IsDisconnected is true even if the
             // disconnect command fails.
             disconnect = true;
-            byte[] da = null;
             Logging.LoggingCallback("Right before btp_send_command DisconnectBTP()");
-            return BTPSendCommand(BTPCommand.BTP_FEATURE_START_END_SESSION, da, 0);
+            return BTPSendCommand(BTPCommand.BTP_FEATURE_START_END_SESSION, null, 0);
         }
 
         public byte TerminateBTP() {
@@ -591,18 +585,15 @@ namespace PelneZa {
 
 
         public byte GetBatteryLevel() {
-            byte[] da = null;
-            return BTPSendCommand(BTPCommand.BTP_FEATURE_GET_BATTERY, da, 0);
+            return BTPSendCommand(BTPCommand.BTP_FEATURE_GET_BATTERY, null, 0);
         }
 
         public byte GetBTMacAddress() {
-            byte[] da = null;
-            return BTPSendCommand(BTPCommand.BTP_FEATURE_GET_BT_MAC, da, 0);
+            return BTPSendCommand(BTPCommand.BTP_FEATURE_GET_BT_MAC, null, 0);
         }
 
         public byte GetMSPUpgradable() {
-            byte[] da = null;
-            return BTPSendCommand(BTPCommand.BTP_FEATURE_MSP_UPGRADABLE, da, 0);
+            return BTPSendCommand(BTPCommand.BTP_FEATURE_MSP_UPGRADABLE, null, 0);
         }
 
         private byte recv_chunk(byte[] buff, uint len) {
@@ -615,20 +606,20 @@ namespace PelneZa {
         /// blocked.
         /// </summary>
         public void client_action(ushort btp_command, byte isAck, byte errorCode, IntPtr input_data, uint input_len, byte[] ouput_data, uint ouput_len, IntPtr thread_safety) {
-            byte[] btp_chunk_array_new;
+            byte[] input_copy;
             Logging.LoggingCallback("In client_action with Command: " + btp_command);
             if (input_len != 0) {
-                btp_chunk_array_new = new byte[input_len];
-                Marshal.Copy(input_data, btp_chunk_array_new, 0, (int)input_len);
+                input_copy = new byte[input_len];
+                Marshal.Copy(input_data, input_copy, 0, (int)input_len);
 
             }
             else
-                btp_chunk_array_new = null;
+                input_copy = null;
 
             ThreadPool.QueueUserWorkItem(new WaitCallback((object obj) => {
                 try {
                     if (input_len != 0) {
-                        receiveDataCallback(btp_chunk_array_new, (int)input_len, btp_command, isAck, errorCode, userContext);
+                        receiveDataCallback(input_copy, (int)input_len, btp_command, isAck, errorCode, userContext);
                     }
                     else {
                         receiveDataCallback(null, (int)input_len, btp_command, isAck, errorCode, userContext);

@@ -210,8 +210,8 @@ namespace TwoStageDFUWrapper
                     FwApp = RAVE_FIRMWARE;
                     break;
                 default:
-                    Loader = 0;
-                    FwApp = 0;
+                    Loader = NOT_SUPPORTED;
+                    FwApp = NOT_SUPPORTED;
                     TwoStageLogger.LogError(String.Format("In TypeID product id {0} is not supported", productId));
                     break;
             }

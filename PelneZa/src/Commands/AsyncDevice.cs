@@ -57,8 +57,7 @@ namespace PelneZa.Commands {
             // flag on success, so later calls skip this block.
             if (device.IsDisconnected) {
                 device.Start(device.ready_to_send, device.client_action);
-                bool success = device.InitBTP(0);
-                if (!success) {
+                if (!device.InitBTP(0)) {
                     return Task.FromResult<DeviceInfo>(null);
                 }
 

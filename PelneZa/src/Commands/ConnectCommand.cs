@@ -7,8 +7,8 @@ using System.Collections.Generic;
 namespace PelneZa.Commands
 {
     /// <summary>
-    /// Collects device details from several replies and completes only when the reply with command
-    /// 32 arrives, so the replies before it fill in the returned DeviceInfo.
+    /// Collects device details from several replies and completes only when the
+    /// BTP_FEATURE_ENDOF_HANDSHAKE reply arrives, so the replies before it fill in the returned DeviceInfo.
     /// </summary>
     internal class ConnectCommand : BaseCommand<DeviceInfo>
     {
@@ -26,9 +26,9 @@ namespace PelneZa.Commands
             bool messageHandled = false;
 
             switch (command) {
-                case 32: {
+                case BTPCommand.BTP_FEATURE_ENDOF_HANDSHAKE: {
                         messageHandled = true;
-                        // SetResult throws if called twice, so a second command 32 reply on the
+                        // SetResult throws if called twice, so a second BTP_FEATURE_ENDOF_HANDSHAKE reply on the
                         // same instance raises an exception.
                         taskCompletionSource.SetResult(deviceInfo);
                         break;
@@ -104,7 +104,7 @@ namespace PelneZa.Commands
         }
         public override Task<DeviceInfo> Execute()
         {
-            // The task is returned without waiting; it completes later when the command 32 reply
+            // The task is returned without waiting; it completes later when the BTP_FEATURE_ENDOF_HANDSHAKE reply
             // reaches ReceiveDataCallback.
             Device.Connect(callback);
             return taskCompletionSource.Task;

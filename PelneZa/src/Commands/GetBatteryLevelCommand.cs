@@ -15,7 +15,7 @@ namespace PelneZa.Commands
         public override bool ReceiveDataCallback(byte[] data, int len, ushort command, byte isAck, byte errorCode, object userContext)
         {
             bool messageHandled = false;
-            if (command == 22) {
+            if (command == BTPCommand.BTP_FEATURE_GET_BATTERY) {
                 if (data != null)
                 {
                     var batteryLevel = new BatteryLevel();

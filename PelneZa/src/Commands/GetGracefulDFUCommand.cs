@@ -18,7 +18,7 @@ namespace PelneZa.Commands
             {
                 // data is not checked for null here, so a reply without data throws before the
                 // task completes.
-                taskCompletionSource.SetResult(data[0] == (byte)0);
+                taskCompletionSource.SetResult(data[0] == 0);
                 messageHandled = true;
             }
             return messageHandled;

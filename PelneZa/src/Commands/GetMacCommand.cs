@@ -18,7 +18,7 @@ namespace PelneZa.Commands
             if (command == PelneZa.PP_CMD_GET_MAC_ADDRESS && data != null) {
 
                 // For example, bytes 0A 1B 2C 3D 4E 5F become "0a:1b:2c:3d:4e:5f".
-                string btaddr = string.Format($"{data[0],2:x2}:{data[1],2:x2}:{data[2],2:x2}:{data[3],2:x2}:{data[4],2:x2}:{data[5],2:x2}");
+                string btaddr = $"{data[0],2:x2}:{data[1],2:x2}:{data[2],2:x2}:{data[3],2:x2}:{data[4],2:x2}:{data[5],2:x2}";
                 taskCompletionSource.SetResult(btaddr);
                 messageHandled = true;
             }

@@ -18,7 +18,7 @@ namespace PelneZa.Commands
             {
                 // data is not null-checked; a reply without data throws instead of completing the
                 // task.
-                taskCompletionSource.SetResult(data[0] == (byte)0);
+                taskCompletionSource.SetResult(data[0] == 0);
                 messageHandled = true;
             }
             return messageHandled;
