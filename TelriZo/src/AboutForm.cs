@@ -68,12 +68,11 @@ namespace TelriZo
         private SizeF getStartTextDrawPoint(Graphics g, Panel p, string s, Font f)
         {
             SizeF titleSize = g.MeasureString(s, f);
-            SizeF startTitle = new SizeF()
+            return new SizeF()
             {
                 Width = (p.Width - titleSize.Width) / 2,
                 Height = (p.Height - titleSize.Height) / 2
             };
-            return startTitle;
         }
 
         private void titlePanel_Paint(object sender, PaintEventArgs e)

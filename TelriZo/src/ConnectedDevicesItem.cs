@@ -15,7 +15,7 @@ namespace TelriZo
         #region Delegates
         delegate void BatteryDelegate(PaintEventArgs e);
         delegate void DeviceTypeDelegate(PaintEventArgs e);
-        delegate void SetDeviceNameDelegate(PaintEventArgs e);
+        delegate void PaintDeviceNameDelegate(PaintEventArgs e);
         delegate void BatteryUpdateDelegate(PaintEventArgs e);
         #endregion
 
@@ -25,7 +25,7 @@ namespace TelriZo
         /// <summary>
         /// Diameter in pixels of each battery dot.
         /// </summary>
-        private const int diagonal = 8;
+        private const int dotDiameter = 8;
 
         public string deviceType;
         private Device device;
@@ -97,7 +97,7 @@ namespace TelriZo
             set { iconBox = value; }
         }
 
-        public string BatteryLabel
+        public string BatteryLevel
         {
             set
             {
@@ -164,12 +164,12 @@ namespace TelriZo
                         int pos = 0;
                         for (int i = 1; i <= bStatus; i++)
                         {
-                            g.FillEllipse(blackBrush, pos, 5, diagonal, diagonal);
+                            g.FillEllipse(blackBrush, pos, 5, dotDiameter, dotDiameter);
                             pos += 20;
                         }
                         for (int i = bStatus + 1; i <= 5; i++)
                         {
-                            g.FillEllipse(grayBrush, pos, 5, diagonal, diagonal);
+                            g.FillEllipse(grayBrush, pos, 5, dotDiameter, dotDiameter);
                             pos += 20;
                         }
                     }
@@ -186,11 +186,11 @@ namespace TelriZo
             PaintBatteryLevel(e);
         }
 
-        private void SetDeviceName(PaintEventArgs e)
+        private void PaintDeviceName(PaintEventArgs e)
         {
             if (lblDevName.InvokeRequired)
             {
-                SetDeviceNameDelegate d = new SetDeviceNameDelegate(SetDeviceName);
+                PaintDeviceNameDelegate d = new PaintDeviceNameDelegate(PaintDeviceName);
                 lblDevName.Invoke(d, new object[] { e });
             }
             else
@@ -237,7 +237,7 @@ namespace TelriZo
 
         private void lblDevName_Paint(object sender, PaintEventArgs e)
         {
-            SetDeviceName(e);
+            PaintDeviceName(e);
         }
 
         private void lblBattery_Paint(object sender, PaintEventArgs e)

@@ -15,7 +15,7 @@ namespace TelriZo {
     /// path of a firmware image picked for flashing.
     /// </summary>
     public class DeveloperWindows : Form {
-        private readonly DeviceAvailabilityManager devices;
+        private readonly DeviceAvailabilityManager deviceManager;
         private List<Device> devs;
         private string fileName;
         private readonly TrayServer tray;
@@ -27,19 +27,18 @@ namespace TelriZo {
             InitializeComponent();
         }
 
-        public DeveloperWindows(DeviceAvailabilityManager ts, TrayServer tt) {
+        public DeveloperWindows(DeviceAvailabilityManager deviceManager, TrayServer trayServer) {
             InitializeComponent();
-            tray = tt;
-            devices = ts;
+            tray = trayServer;
+            this.deviceManager = deviceManager;
 
-            devices.DiscoveredDevices += devices_DiscoveredDevices;
+            deviceManager.DiscoveredDevices += deviceManager_DiscoveredDevices;
         }
 
         /// <summary>
-        /// The parameter hides the manager field of the same name; only the list is kept, and it is
-        /// used just for the non-empty check on refresh.
+        /// Only the list is kept, and it is used just for the non-empty check on refresh.
         /// </summary>
-        private void devices_DiscoveredDevices(List<Device> devices) {
+        private void deviceManager_DiscoveredDevices(List<Device> devices) {
             devs = devices;
         }
 
@@ -50,7 +49,7 @@ namespace TelriZo {
                 // The check uses the last discovered list, but the entries come from
                 // CachedDevices, so combo positions match CachedDevices indices.
                 if (devs != null && devs.Count > 0) {
-                    foreach (Device dev in devices.CachedDevices) {
+                    foreach (Device dev in deviceManager.CachedDevices) {
                         combDevices.Items.Add(dev.deviceName);
                     }
                 }
@@ -75,14 +74,14 @@ namespace TelriZo {
         private void combDevices_SelectedIndexChanged(object sender, EventArgs e) {
             // The selected position is read as a CachedDevices index. At -1 nothing matches and
             // the boxes keep their text.
-            for (int index = 0; index < devices.CachedDevices.Count; index++) {
+            for (int index = 0; index < deviceManager.CachedDevices.Count; index++) {
                 if (index == combDevices.SelectedIndex) {
-                    tbColor.Text = devices.CachedDevices[index].colorId;
-                    tbDevName.Text = devices.CachedDevices[index].deviceName;
-                    tbFirmware.Text = devices.CachedDevices[index].currentFirmwareId;
-                    tbProdID.Text = devices.CachedDevices[index].productId;
-                    tbSerialNo.Text = devices.CachedDevices[index].deviceSerial;
-                    tbBattery.Text = devices.CachedDevices[index].batteryLevel;
+                    tbColor.Text = deviceManager.CachedDevices[index].colorId;
+                    tbDevName.Text = deviceManager.CachedDevices[index].deviceName;
+                    tbFirmware.Text = deviceManager.CachedDevices[index].currentFirmwareId;
+                    tbProdID.Text = deviceManager.CachedDevices[index].productId;
+                    tbSerialNo.Text = deviceManager.CachedDevices[index].deviceSerial;
+                    tbBattery.Text = deviceManager.CachedDevices[index].batteryLevel;
                     break;
                 }
             }
@@ -147,8 +146,8 @@ namespace TelriZo {
             if (disposing && (components != null)) {
                 components.Dispose();
             }
-            if (disposing && devices != null) {
-                devices.DiscoveredDevices -= devices_DiscoveredDevices;
+            if (disposing && deviceManager != null) {
+                deviceManager.DiscoveredDevices -= deviceManager_DiscoveredDevices;
             }
             base.Dispose(disposing);
         }

@@ -302,8 +302,7 @@ namespace TelriZo
             if (firmwareVersion != null)
             {
                 // Version needs at least major.minor, so a bare "2" throws ArgumentException.
-                Version zentatroVersion = new Version(firmwareVersion);
-                isADK3 = zentatroVersion.Major >= 2;
+                isADK3 = new Version(firmwareVersion).Major >= 2;
             }
             // Firmware version API is currently unavailable in DFU mode
             else if (IsDFUPID6())

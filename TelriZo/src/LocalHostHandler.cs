@@ -11,7 +11,7 @@ namespace TelriZo
 {
     public class LocalHostHandler : IHTTPRequestHandler
     {
-        public event ReceivedGetRequest OnReceivedGetInfo;
+        public event ReceivedGetRequest OnReceivedUpdateRequest;
         private DeviceAvailabilityManager deviceAvailabilityManager;
         private DownloadManager downloadManager;
         private bool appUpdate;
@@ -26,20 +26,20 @@ namespace TelriZo
         /// </summary>
         /// <param name="deviceAvailibilityManager">The DeviceAvailibilityManager</param>
         /// <param name="appUpdate">A boolean representing whether or not there are updates to the app</param>
-        /// <param name="dfuMng">The DFUManager</param>
-        public LocalHostHandler(DeviceAvailabilityManager deviceAvailabilityManager, DownloadManager downloadManager, bool appUpdate, DFUManager dfuMng, Stopwatch wtc)
+        /// <param name="dfuManager">The DFUManager</param>
+        public LocalHostHandler(DeviceAvailabilityManager deviceAvailabilityManager, DownloadManager downloadManager, bool appUpdate, DFUManager dfuManager, Stopwatch watch)
         {
             this.deviceAvailabilityManager = deviceAvailabilityManager;
             this.downloadManager = downloadManager;
             this.appUpdate = appUpdate;
-            this.dfuManager = dfuMng;
-            this.watch = wtc;
+            this.dfuManager = dfuManager;
+            this.watch = watch;
             this.appVersion = AppInfo.Version;
             this.serverValue = ZentatroUpConfig.ZentatroUpEnv.ServerType;
         }
-        public void MakeUpdateUnavailable(bool update)
+        public void SetAppUpdateAvailable(bool update)
         {
-            Logger.LogDebug("In LocalHostHandler.MakeUpdateUnavailable");
+            Logger.LogDebug("In LocalHostHandler.SetAppUpdateAvailable");
             this.appUpdate = update;
         }
         public void HandleRequest(HTTPServerRequest request, HTTPServerResponse response)
@@ -77,8 +77,7 @@ namespace TelriZo
 
                             Logger.LogChatty("LocalHostHandler: this is an OPTIONS");
                
-                            string noDevice = "No device found";
-                            tw.WriteLine(noDevice);
+                            tw.WriteLine("No device found");
                         }
                         // Sent once the status is known: a status set after Send() would not reach the client.
                         response.SendBuffer(Encoding.UTF8.GetBytes(tw.ToString()), "application/json");
@@ -154,8 +153,7 @@ namespace TelriZo
                 }
             }
 
-            byte[] byteData = Encoding.UTF8.GetBytes(jsonString);
-            response.SendBuffer(byteData, "text");
+            response.SendBuffer(Encoding.UTF8.GetBytes(jsonString), "text");
             Logger.LogChatty("Exiting HandlePost");
         }
 
@@ -218,8 +216,7 @@ namespace TelriZo
 
             if (request.Origin.Length == 0)
             {
-                string requestMsg = "request from localhost made";
-                Logger.LogInfo(requestMsg);
+                Logger.LogInfo("request from localhost made");
                 return true;
             }
             else if (found.Length != 0)
@@ -228,8 +225,7 @@ namespace TelriZo
             }
             else
             {
-                string invalidOrigin = "request from invalid domain " + request.Origin;
-                Logger.LogInfo(invalidOrigin);
+                Logger.LogInfo("request from invalid domain " + request.Origin);
                 return false;
             }
         }
@@ -270,9 +266,7 @@ namespace TelriZo
                 if (jsonPack != null && jsonPack.devices != null)
                 {
 
-                    JSonPackPrivate privateDevices = new JSonPackPrivate();
-                    
-                    privateDevices = deviceAvailabilityManager.cachedDevicesAsJsonPrivate();
+                    JSonPackPrivate privateDevices = deviceAvailabilityManager.cachedDevicesAsJsonPrivate();
 
                     privateDevices.upToDate = UpToDate;
                     
@@ -288,9 +282,7 @@ namespace TelriZo
                 }
                 else
                 {
-                    string noDevices = "{\"devices\":[],\"upToDate\":";
-
-                    jsonString = noDevices + UpToDate.ToString() + "}";
+                    jsonString = "{\"devices\":[],\"upToDate\":" + UpToDate.ToString() + "}";
 
                 }
                 Logger.LogChatty("DoTheResponseForGet: jsonString is " + jsonString);
@@ -307,13 +299,11 @@ namespace TelriZo
                     Logger.LogChatty("DoTheResponseForGet: entering /devices/reportstatus block");
                     if (dfuManager.DeviceExistInDfu && deviceAvailabilityManager.DeviceInDfu != null)
                     {
-                        string DFUProductId = "{\"dfuStat\": \"1\", \"productId\": \"";
-                        jsonString = DFUProductId + deviceAvailabilityManager.DeviceInDfu.GetHIDProductId() + "\" , \"server\": \"" + serverValue + "\"}";
+                        jsonString = "{\"dfuStat\": \"1\", \"productId\": \"" + deviceAvailabilityManager.DeviceInDfu.GetHIDProductId() + "\" , \"server\": \"" + serverValue + "\"}";
                     }
                     else
                     {
-                        string noDfuDevice = "{\"dfuStat\": \"0\", \"productId\": \"\" " + ",\"server\": \"" + serverValue + "\"}";
-                        jsonString = noDfuDevice;
+                        jsonString = "{\"dfuStat\": \"0\", \"productId\": \"\" " + ",\"server\": \"" + serverValue + "\"}";
                     }
                     Logger.LogChatty("DoTheResponseForGet: jsonString is " + jsonString);
 
@@ -324,11 +314,10 @@ namespace TelriZo
                 {
                     Logger.LogChatty("DoTheResponseForGet: entering /device/status block");
                     watch.Restart();
-                    string noDownloadInProgress = "{\"message\":\"No download in progress\"}";
-                    jsonString = noDownloadInProgress;
+                    jsonString = "{\"message\":\"No download in progress\"}";
                     if (downloadManager.Percentage == -1)
                     {
-                        dfuManager.Percentage = -1;
+                        dfuManager.Percentage = DFUManager.DFU_FAILURE_PERCENTAGE;
                         Logger.LogDebug(string.Format("Device Status: Download = {0}%", downloadManager.Percentage));
                         jsonString = "{\"deviceStatus\": ";
                         jsonString = jsonString + "{\"downloadPercent\": \"" + downloadManager.Percentage.ToString();
@@ -372,10 +361,9 @@ namespace TelriZo
                             }
                             if (Convert.ToInt32(device.device.batteryLevel) >= minBatteryLevel && Convert.ToInt32(device.device.batteryLevel) <= 100)
                             {
-                                jsonString = "";
-                                jsonString = jsonString + "{\"deviceStatus\": ";
-                                if (OnReceivedGetInfo != null)
-                                    OnReceivedGetInfo(device.device.deviceSerial);
+                                jsonString = "{\"deviceStatus\": ";
+                                if (OnReceivedUpdateRequest != null)
+                                    OnReceivedUpdateRequest(device.device.deviceSerial);
 
                                 if (device.device.LatestFirmware != null && device.device.LatestFirmware.LinkValid)
                                 {

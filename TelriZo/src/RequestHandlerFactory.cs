@@ -8,7 +8,7 @@ namespace TelriZo.Upnp
     /// </summary>
     public class RequestHandlerFactory : IHTTPRequestHandlerFactory
     {
-        public event ReceivedGetRequest OnReceivedGetInfo;
+        public event ReceivedGetRequest OnReceivedUpdateRequest;
         public event ReceivedAppRequest OnReceivedHTTPRequest;
         public event ReceivedAppRequest OnDownloadApp;
         private LocalHostHandler handler;
@@ -16,7 +16,7 @@ namespace TelriZo.Upnp
         public RequestHandlerFactory(DeviceAvailabilityManager deviceAvailabilityManager, DownloadManager downloadManager, bool appUpdate, DFUManager dfuManager, Stopwatch watch)
         {
             handler = new LocalHostHandler(deviceAvailabilityManager, downloadManager, appUpdate, dfuManager, watch);
-            handler.OnReceivedGetInfo += serial => OnReceivedGetInfo?.Invoke(serial);
+            handler.OnReceivedUpdateRequest += serial => OnReceivedUpdateRequest?.Invoke(serial);
             handler.OnDownloadApp += () => OnDownloadApp?.Invoke();
         }
 
@@ -28,7 +28,7 @@ namespace TelriZo.Upnp
 
         public void ChangeUpdateAppStatus(bool update)
         {
-            handler.MakeUpdateUnavailable(update);
+            handler.SetAppUpdateAvailable(update);
         }
     }
 }

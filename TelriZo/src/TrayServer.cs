@@ -421,7 +421,7 @@ namespace TelriZo
 
                 bool flashDone = false;
 
-                // Same lock as factory_OnReceivedInfo, so a web request that stops the battery
+                // Same lock as factory_OnReceivedUpdateRequest, so a web request that stops the battery
                 // timer waits until the flash steps below have returned.
                 lock (deviceAvailabilityManager)
                 {
@@ -743,7 +743,7 @@ namespace TelriZo
                 // Fixed port 51550. If this throws, the error is logged, the app runs without a
                 // local server, and the factory events are never attached.
                 server = new HTTPServer(factory, 51550);
-                factory.OnReceivedGetInfo += factory_OnReceivedInfo;
+                factory.OnReceivedUpdateRequest += factory_OnReceivedUpdateRequest;
                 factory.OnReceivedHTTPRequest += factory_OnReceivedHTTPRequest;
                 factory.OnDownloadApp += factory_OnDownloadApp;
 
@@ -764,7 +764,7 @@ namespace TelriZo
         }
 
 
-        void factory_OnReceivedInfo(string serial)
+        void factory_OnReceivedUpdateRequest(string serial)
         {
             flashDeviceSerial = serial;
 
