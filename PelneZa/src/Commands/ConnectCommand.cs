@@ -8,7 +8,8 @@ namespace PelneZa.Commands
 {
     /// <summary>
     /// Collects device details from several replies and completes only when the
-    /// BTP_FEATURE_ENDOF_HANDSHAKE reply arrives, so the replies before it fill in the returned DeviceInfo.
+    /// BTP_FEATURE_ENDOF_HANDSHAKE reply arrives, so the replies before it fill in the returned
+    /// DeviceInfo.
     /// </summary>
     internal class ConnectCommand : BaseCommand<DeviceInfo>
     {
@@ -28,8 +29,8 @@ namespace PelneZa.Commands
             switch (command) {
                 case BTPCommand.BTP_FEATURE_ENDOF_HANDSHAKE: {
                         messageHandled = true;
-                        // SetResult throws if called twice, so a second BTP_FEATURE_ENDOF_HANDSHAKE reply on the
-                        // same instance raises an exception.
+                        // SetResult throws if called twice, so a second BTP_FEATURE_ENDOF_HANDSHAKE
+                        // reply on the same instance raises an exception.
                         taskCompletionSource.SetResult(deviceInfo);
                         break;
                 }
@@ -104,8 +105,8 @@ namespace PelneZa.Commands
         }
         public override Task<DeviceInfo> Execute()
         {
-            // The task is returned without waiting; it completes later when the BTP_FEATURE_ENDOF_HANDSHAKE reply
-            // reaches ReceiveDataCallback.
+            // The task is returned without waiting; it completes later when the
+            // BTP_FEATURE_ENDOF_HANDSHAKE reply reaches ReceiveDataCallback.
             Device.Connect(callback);
             return taskCompletionSource.Task;
         }
